@@ -50,4 +50,61 @@ namespace ZenroTro.InsManager.Source
             }
         }
     }
+
+    /// <summary>
+    /// Level of a log line; the name is written in brackets before every level but Normal.
+    /// </summary>
+    internal enum LogType
+    {
+        Normal,
+        Debug,
+        Infomation,
+        Warning,
+        Error,
+    }
+
+    /// <summary>
+    /// Server the downloads come from; the label is the name of its URL setting.
+    /// </summary>
+    internal enum WebConnectType
+    {
+        [EnumString("DownLoadURL_GRM")]
+        Production,
+    }
+
+    /// <summary>
+    /// Applications whose start path is written as a portal link (the config's portal entries).
+    /// </summary>
+    internal enum ApplicationName
+    {
+        Frames,
+        FramesViewer,
+    }
+}
+
+namespace ZenroTro.InsManager.Source.Checker
+{
+    /// <summary>
+    /// First column of a checklist row.
+    /// </summary>
+    internal enum CheckFlag
+    {
+        None = 0,
+        Alert = 1,
+        Need = 2,
+    }
+
+    /// <summary>
+    /// Second column of a checklist row.
+    /// </summary>
+    internal enum CheckCategory
+    {
+        CPU,
+        GPU,
+        VRAM,
+        RAM,
+        PROC,
+        INS,
+        REG,
+    }
 }

@@ -5,7 +5,7 @@ using System.Drawing;
 using System.Windows.Forms;
 using Microsoft.VisualBasic;
 using ZenroTro.InsManager.Source;
-using ZenroTro.InsManager.Source.Config;
+using static ZenroTro.InsManager.Source.Config;
 namespace ZenroTro.InsManager.GUI.UserControls
 {
     partial class UCAppSelect

@@ -8,7 +8,7 @@ using System.Text;
 using System.Windows.Forms;
 using Microsoft.VisualBasic;
 using ZenroTro.InsManager.Source;
-using ZenroTro.InsManager.Source.Config;
+using static ZenroTro.InsManager.Source.Config;
 namespace ZenroTro.InsManager.GUI.UserControls
 {
     /// <summary>

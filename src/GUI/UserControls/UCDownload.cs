@@ -747,7 +747,7 @@ namespace ZenroTro.InsManager.GUI.UserControls
             this.progressBar1 = new System.Windows.Forms.ProgressBar();
             this.label_downloadMessage = new System.Windows.Forms.Label();
             this.label_downloadSize2 = new System.Windows.Forms.Label();
-            this.dataGridView1 = new ZenroTro.InsManager.GUI.ExtendedDataGridView();
+            this.dataGridView1 = new ZenroTro.InsManager.GUI.UserControls.ExtendedDataGridView();
             this.ColumnStatus = new System.Windows.Forms.DataGridViewImageColumn();
             this.columNumber = new System.Windows.Forms.DataGridViewTextBoxColumn();
             this.ColumnText = new System.Windows.Forms.DataGridViewTextBoxColumn();

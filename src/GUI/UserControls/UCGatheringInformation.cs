@@ -12,7 +12,7 @@ using Microsoft.Win32;
 using ZenroTro.InsManager.Source;
 using ZenroTro.InsManager.Properties;
 using ZenroTro.InsManager.Source.Checker;
-using ZenroTro.InsManager.Source.Config;
+using static ZenroTro.InsManager.Source.Config;
 using ZenroTro.InsManager.Source.iCAD;
 using System.Threading;
 using System.Globalization;

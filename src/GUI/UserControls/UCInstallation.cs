@@ -15,8 +15,9 @@ using System.Windows.Forms;
 using Microsoft.Win32;
 using ZenroTro.InsManager.Properties;
 using ZenroTro.InsManager.Source;
-using ZenroTro.InsManager.Source.Config;
+using static ZenroTro.InsManager.Source.Config;
 using Application = ZenroTro.InsManager.Source.Config.Application;
+using Shortcut = ZenroTro.InsManager.Source.Config.Shortcut;
 
 namespace ZenroTro.InsManager.GUI.UserControls
 {

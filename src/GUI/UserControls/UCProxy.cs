@@ -45,7 +45,7 @@ namespace ZenroTro.InsManager.GUI.UserControls
         /// </summary>
         private void UCProxy_Load(object sender, EventArgs e)
         {
-            LogWriter.WriteLine(type: LogType.Debug, logtext: "Load event {0}", this.GetType().Name);
+            LogWriter.WriteLine(type: LogType.Debug, message: "Load event {0}", this.GetType().Name);
 
             string setting = Source.WebClient.GetSystemProxySetting();
             
@@ -196,7 +196,7 @@ namespace ZenroTro.InsManager.GUI.UserControls
             }
             catch (Exception ex)
             {
-                LogWriter.WriteLine(type: LogType.Debug, logtext: ex.ToString());
+                LogWriter.WriteLine(type: LogType.Debug, message: ex.ToString());
                 throw ex;
             }
             return null;
@@ -243,7 +243,7 @@ namespace ZenroTro.InsManager.GUI.UserControls
             }
             catch (Exception ex)
             {
-                LogWriter.WriteLine(type: LogType.Debug, logtext: ex.ToString());
+                LogWriter.WriteLine(type: LogType.Debug, message: ex.ToString());
                 throw ex;
             }
         }
@@ -349,13 +349,13 @@ namespace ZenroTro.InsManager.GUI.UserControls
                         MessageBox.Show(LangResourcesManager.GetString(() => ZenroTro.InsManager.Properties.Resources.Mes_NotConnectInternet), 
                             AppInformation.DialogTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
                     }
-                    LogWriter.WriteLine(type: LogType.Debug, logtext: we.ToString());
+                    LogWriter.WriteLine(type: LogType.Debug, message: we.ToString());
                 }
                 catch (Exception ex)
                 {
                     MessageBox.Show(LangResourcesManager.GetString(() => ZenroTro.InsManager.Properties.Resources.Mes_NotConnectInternet),
                         AppInformation.DialogTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
-                    LogWriter.WriteLine(type: LogType.Debug, logtext: ex.ToString());
+                    LogWriter.WriteLine(type: LogType.Debug, message: ex.ToString());
                 }
 
             } while (existsAuthResponse);

@@ -115,9 +115,9 @@ namespace ZenroTro.InsManager.Source.iCAD
             {
                 LogWriter.WriteLine(LogType.Debug, "Call Method : Convert(string version = \"{0}\")", version);
 
-                // The same pattern is used, so the input must include the "string=" prefix. Input
-                // that does not match leaves V, L and A at 0.
-                Match match = Regex.Match(version, VersionGetter.REGEXPATTERN);
+                // The pattern without its "string=" prefix, since GetVersion returns the bare
+                // version such as V8L2-1A. Input that does not match leaves V, L and A at 0.
+                Match match = Regex.Match(version, VersionGetter.REGEXPATTERN.Replace("string=", string.Empty));
 
                 iCADVersion icadver = new iCADVersion();
 
