@@ -361,7 +361,20 @@ namespace ZenroTro.InsManager.Source
 
             // Each call makes one new GUID in braces form. All %GUID% matches in the same text get
             // that one GUID, and the match is case-sensitive.
-            return Environment.ExpandEnvironmentVariables(text.Replace("%GUID%", System.Guid.NewGuid().ToString("B")));
+            text = text.Replace("%GUID%", System.Guid.NewGuid().ToString("B"));
+
+            // Names match in any case, as on Windows; Mono's expansion matches only the case a
+            // variable was set in (%installdir% for INSTALLDIR).
+            var names = Environment.GetEnvironmentVariables().Keys;
+            text = System.Text.RegularExpressions.Regex.Replace(text, "%([^%]+)(?=%)", m =>
+            {
+                foreach (string name in names)
+                {
+                    if (string.Equals(name, m.Groups[1].Value, StringComparison.OrdinalIgnoreCase)) return "%" + name;
+                }
+                return m.Value;
+            });
+            return Environment.ExpandEnvironmentVariables(text);
         }
 
         private static bool CheckCanWriteLogFile()

@@ -35,7 +35,9 @@ namespace ZenroTro.InsManager.Source
                 }
                 else
                 {
-                    rs = new ResourceSet(stream);
+                    // The resources are preserialized (System.Resources.Extensions), which the
+                    // default ResourceReader cannot read.
+                    rs = new ResourceSet(new System.Resources.Extensions.DeserializingResourceReader(stream));
                 }
                 if (rs != null)
                 {

@@ -115,6 +115,7 @@ namespace ZenroTro.InsManager.GUI.UserControls
                     dataGridView1.Rows.Add(row);
                 }
 
+                PlayVideo();
                 this.bgInstaller.RunWorkerAsync();
                 this.progressBar1.Maximum = 10;
                 this.timer1.Start();
@@ -422,6 +423,8 @@ namespace ZenroTro.InsManager.GUI.UserControls
                     }
                 }
 
+                ZenroTro.InsManager.inCAD.Components.ProxySettingWriter.WriteProxySetting();
+
                 foreach (KeyValuePair<string, ProcessStartInfo> dbimport in AppInformation.DbImport)
                 {
                     this.Invoke(new Action(() =>
@@ -524,6 +527,11 @@ namespace ZenroTro.InsManager.GUI.UserControls
                 foreach (InstallInfo installinfo in AppInformation.ApplicationConfig.InstallRegKey)
                 {
                     ApplicationInstallSettings.WriteInstallApplicationInfo(installinfo.Name, installinfo.Key);
+                }
+
+                if (File.Exists(REGCODEPATH))
+                {
+                    ZenroTro.InsManager.inCAD.Exchange.CustomerIDRegister.RegisterCustomerCodeFromFile(REGCODEPATH);
                 }
 
                 AppInformation.InstallState = InstallState.Successfull;

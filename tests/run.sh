@@ -1,0 +1,27 @@
+#!/usr/bin/env bash
+# Builds the program, the stand-ins and the tests, serves the stand-in download server and runs
+# the tests under Mono and Xvfb. Installs what it needs first (as root).
+set -euo pipefail
+cd "$(dirname "$0")/.."
+
+need=""
+for p in mono-complete xvfb xauth tinyproxy python3 rsync; do
+    dpkg -s "$p" >/dev/null 2>&1 || need="$need $p"
+done
+if [ -n "$need" ]; then
+    apt-get update
+    DEBIAN_FRONTEND=noninteractive apt-get install -y $need
+fi
+
+dotnet build tests/InsManager.Tests -nologo -v q
+
+scratch="$(mktemp -d)"
+export MONO_IOMAP=all MONO_REGISTRY_PATH="$scratch/registry" TEMP="$scratch/temp" INSMANAGER_SERVER="$scratch/server"
+mkdir -p "$TEMP"
+stubs/server.sh layout "$INSMANAGER_SERVER"
+stubs/server.sh serve "$INSMANAGER_SERVER" 8080 &
+server=$!
+trap 'kill $server 2>/dev/null || true' EXIT
+
+xvfb-run -a mono "$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
+    tests/InsManager.Tests/bin/Debug/net48/InsManager.Tests.dll -parallel none -noshadow "$@"
