@@ -242,6 +242,12 @@ namespace ZenroTro.InsManager.Source.Checker
                         info.Category = (CheckCategory)Enum.Parse(typeof(CheckCategory), line[1]);
                         info.Product = line[2];
                         info.Keyword = line[3];
+                        // A fifth fixed column, where the header has one, names the row's image in
+                        // ALBERIO\err\<language>.
+                        if (langCount > 4)
+                        {
+                            info.ImagePath = line[4];
+                        }
                         info.Message = new Dictionary<string, string>();
 
                         // Message columns start right after the fixed columns, so every header
