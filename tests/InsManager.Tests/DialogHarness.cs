@@ -1,0 +1,425 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using ZenroTro.InsManager.Examples;
+using ZenroTro.InsManager.GUI.Forms;
+using ZenroTro.InsManager.GUI.UserControls;
+using ZenroTro.InsManager.Source;
+
+namespace ZenroTro.InsManager.Tests
+{
+    /// <summary>
+    /// Drives InstallCommonDialog as a user does: starts it as examples/StartWithTempFolder does (Open,
+    /// then Application.Run on an STA thread), answers message boxes by their text, clicks and types
+    /// into the dialog, its pages and forms, waits for pages. Also sets up the machine as
+    /// examples/run.sh does (scratch registry, CADs, package files). Page numbers: the constants.
+    /// </summary>
+    internal sealed class DialogHarness : IDisposable
+    {
+        public const int GatheringInformation = 0, GatheringWarningWeb = 1, InstallDirectory = 2, InstallReady = 3,
+            Proxy = 4, Download = 5, Installation = 6, Finish = 7, Message = 8;
+        public static readonly TimeSpan DefaultTimeout = TimeSpan.FromSeconds(120);
+
+        /// <summary>The stand-in server's folder (tests/run.sh lays it out and serves it).</summary>
+        public static string ServerDir => Environment.GetEnvironmentVariable("INSMANAGER_SERVER")
+            ?? throw new InvalidOperationException("INSMANAGER_SERVER is not set: run the tests with tests/run.sh");
+        /// <summary>The install temp folder; its first 3 characters ("/d/") are the components' working folder.</summary>
+        public static string TempDir => Environment.GetEnvironmentVariable("INSMANAGER_TEMP") ?? "/d/MSMRDINSTALLTEMP";
+        public static string RegistryDir => Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH");
+        /// <summary>The folder of InsManager.exe, a run's current directory (ALBERIO\Uninstall, regcode).</summary>
+        public static string ProgramDir => Path.GetDirectoryName(typeof(Config).Assembly.Location);
+        /// <summary>Beside %TEMP% of tests/run.sh: for install folders and the BetaCAD folder.</summary>
+        public static string ScratchDir => Path.Combine(Path.GetDirectoryName(Path.GetFullPath(Environment.GetEnvironmentVariable("TEMP") ?? Path.GetTempPath())), "jobs");
+        /// <summary>%TEMP%\BraviTro Frames\InsManager: the manager's and setups' logs.</summary>
+        public static string LogDir => Path.Combine(Environment.GetEnvironmentVariable("TEMP") ?? "", "BraviTro Frames", "InsManager");
+        /// <summary>CommonApplicationData\BraviTro Frames (/usr/share under Mono): AppProp, AppInfo, links.</summary>
+        public static string CommonDataDir => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "BraviTro Frames");
+        /// <summary>The checkout (tests/InsManager.Tests/bin/Debug/net48 is the program folder).</summary>
+        public static string RepoDir => Path.GetFullPath(Path.Combine(ProgramDir, "../../../../.."));
+
+        static readonly System.Net.IWebProxy OriginalProxy = System.Net.WebRequest.DefaultWebProxy;
+        static Exception uiError;
+
+        static DialogHarness() => Application.ThreadException += (s, e) => uiError = e.Exception;
+
+        Thread uiThread;
+        readonly List<object> answered = new List<object>();
+        readonly List<KeyValuePair<string, DialogResult>> standing = new List<KeyValuePair<string, DialogResult>>();
+
+        public InstallCommonDialog Dialog { get; private set; }
+        /// <summary>Texts of the boxes answered, in order.</summary>
+        public List<string> MessageBoxes { get; } = new List<string>();
+
+        // --- machine and process state
+
+        /// <summary>Nothing installed: empty registry, no temp, log, scratch, CommonDataDir, regcode; ResetProcess.</summary>
+        public static void ResetMachine()
+        {
+            foreach (string dir in new[] { RegistryDir, TempDir, LogDir, CommonDataDir, ScratchDir })
+                if (!string.IsNullOrEmpty(dir) && Directory.Exists(dir)) Directory.Delete(dir, true);
+            File.Delete(Path.Combine(ProgramDir, "ALBERIO", "regcode.alberio"));
+            ResetProcess();
+        }
+
+        /// <summary>As a new process: the program's statics, the variables it sets, default proxy, registry cache.</summary>
+        public static void ResetProcess()
+        {
+            typeof(AppInformation).TypeInitializer.Invoke(null, null);
+            AppInformation.InstalledCad = null;
+            foreach (var f in typeof(LogWriter).GetFields(BindingFlags.Static | BindingFlags.NonPublic))
+                f.SetValue(null, f.FieldType.IsValueType ? Activator.CreateInstance(f.FieldType) : null);
+            typeof(Source.Checker.Checker).GetField("checkInfomationList", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
+            Source.Checker.CheckInfomation.LangList.Clear();
+            typeof(Source.WebClient).TypeInitializer.Invoke(null, null);
+            System.Net.WebRequest.DefaultWebProxy = OriginalProxy;
+            foreach (string name in new[] { "INSTALLDIR", "ICADDIR", "CPU", "NOW" })
+                Environment.SetEnvironmentVariable(name, null);
+            ClearRegistryCache();
+        }
+
+        /// <summary>
+        /// Test code only: Mono's file registry keeps every key it opened, with its values, for the
+        /// process's life, so what the setup stand-ins (other processes) write there later, or an
+        /// emptied registry folder, is not seen. Emptying its KeyHandler tables makes reads fresh.
+        /// </summary>
+        public static void ClearRegistryCache()
+        {
+            var handler = typeof(Microsoft.Win32.Registry).Assembly.GetType("Microsoft.Win32.KeyHandler");
+            if (handler == null) return; // not Mono
+            lock (handler)
+                foreach (string name in new[] { "key_to_handler", "dir_to_handler" })
+                    ((Hashtable)handler.GetField(name, BindingFlags.Static | BindingFlags.NonPublic).GetValue(null)).Clear();
+        }
+
+        /// <summary>
+        /// stubs/seed.sh into the scratch registry: Seed("alphacad2023"), Seed("old-betacad", "1.0"),
+        /// Seed("value", key, name, value); Seed("betacad" [, version]) makes its folder, sets ICADDIR.
+        /// </summary>
+        public static void Seed(params string[] args)
+        {
+            bool beta = args[0] == "betacad";
+            var all = beta ? new[] { "-", "betacad", Path.Combine(ScratchDir, "BetaCAD") }.Concat(args.Skip(1)) : new[] { RegistryDir }.Concat(args);
+            string output = Run("bash", new[] { Path.Combine(RepoDir, "stubs", "seed.sh") }.Concat(all));
+            if (beta)
+                Environment.SetEnvironmentVariable("ICADDIR", output.Trim().Split('\'')[1]);
+        }
+
+        /// <summary>Both CADs of the config: AlphaCAD 2023 and 2024 in the registry, BetaCAD by ICADDIR.</summary>
+        public static void SeedCads() { Seed("alphacad"); Seed("betacad"); }
+
+        /// <summary>Runs a program (arguments quoted for Mono's splitting), returns its output.</summary>
+        public static string Run(string file, IEnumerable<string> args)
+        {
+            var psi = new ProcessStartInfo(file, string.Join(" ", args.Select(a => "'" + a.Replace("'", "'\\''") + "'")))
+            { UseShellExecute = false, RedirectStandardOutput = true };
+            using (var p = Process.Start(psi))
+            {
+                string output = p.StandardOutput.ReadToEnd();
+                p.WaitForExit();
+                return p.ExitCode == 0 ? output : throw new InvalidOperationException(file + " failed: " + output);
+            }
+        }
+
+        /// <summary>As examples/run.sh: the server's ALBERIO\Uninstall beside the program, chklist.txt in the temp folder.</summary>
+        public static void PreparePackage()
+        {
+            CopyTree(Path.Combine(ServerDir, "ALBERIO", "Uninstall"), Path.Combine(ProgramDir, "ALBERIO", "Uninstall"));
+            Directory.CreateDirectory(Path.Combine(TempDir, "ALBERIO"));
+            File.Copy(Path.Combine(ServerDir, "ALBERIO", "chklist.txt"), Path.Combine(TempDir, "ALBERIO", "chklist.txt"), true);
+        }
+
+        static void CopyTree(string from, string to)
+        {
+            Directory.CreateDirectory(to);
+            foreach (string f in Directory.GetFiles(from)) File.Copy(f, Path.Combine(to, Path.GetFileName(f)), true);
+            foreach (string d in Directory.GetDirectories(from)) CopyTree(d, Path.Combine(to, Path.GetFileName(d)));
+        }
+
+        // --- starting and stopping
+
+        /// <summary>PreparePackage, then StartWithTempFolder.Open and Application.Run on an STA thread. Args: InsManager's switches.</summary>
+        public static DialogHarness Start(params string[] args)
+        {
+            PreparePackage();
+            var h = new DialogHarness();
+            var opened = new ManualResetEventSlim();
+            uiError = null;
+            h.uiThread = new Thread(() =>
+            {
+                try
+                {
+                    BindSynchronizationContext();
+                    h.Dialog = StartWithTempFolder.Open(TempDir, args);
+                    opened.Set();
+                    if (h.Dialog != null) Application.Run(h.Dialog);
+                }
+                catch (Exception ex) { uiError = ex; }
+                finally { opened.Set(); }
+            }) { IsBackground = true, Name = "InstallCommonDialog" };
+            h.uiThread.SetApartmentState(ApartmentState.STA);
+            h.uiThread.Start();
+            opened.Wait();
+            if (h.Dialog == null) throw new InvalidOperationException("Open returned null", uiError);
+            h.WaitUntil(() => h.Dialog.IsHandleCreated, TimeSpan.FromSeconds(30), "the dialog's window");
+            return h;
+        }
+
+        /// <summary>
+        /// Test code only: Mono's WindowsFormsSynchronizationContext posts all callbacks (BackgroundWorker
+        /// completions, await continuations) through one static control made on the process's first UI
+        /// thread; once that thread has ended they never run. Each dialog thread binds its own.
+        /// </summary>
+        static void BindSynchronizationContext()
+        {
+            var field = typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.Static | BindingFlags.NonPublic);
+            if (field == null) return; // not Mono
+            var control = new Control();
+            control.CreateControl();
+            field.SetValue(null, control);
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        }
+
+        public bool IsRunning => uiThread != null && uiThread.IsAlive;
+
+        /// <summary>Answers open boxes with OK, closes the dialog on any page, waits for its thread.</summary>
+        public void Dispose()
+        {
+            if (!IsRunning) return;
+            try
+            {
+                OpenBoxes().ForEach(box => Click(box, DialogResult.OK));
+                typeof(InstallCommonDialog).GetField("canClose", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(Dialog, true);
+                Dialog.BeginInvoke(new Action(Dialog.Close));
+            }
+            catch (Exception) { }
+            if (!uiThread.Join(TimeSpan.FromSeconds(30)))
+                throw new TimeoutException("The dialog did not close");
+        }
+
+        // --- pages
+
+        public int CurrentIndex => (int)GetField(Dialog, "currentIndex");
+        public BaseUserControl Page(int index) => ((BaseUserControl[])GetField(Dialog, "pages"))[index];
+
+        /// <summary>Waits for the page (see WaitUntil); fails at once on the message page, with its message.</summary>
+        public void WaitForPage(int index, TimeSpan? timeout = null)
+        {
+            WaitUntil(() =>
+            {
+                int current = CurrentIndex;
+                if (current == index) return true;
+                if (current == Message) throw new InvalidOperationException("Ended on the message page: " + FailureMessage + Describe());
+                return false;
+            }, timeout ?? DefaultTimeout, "page " + index);
+        }
+
+        /// <summary>AppInformation.InstallFailedMessage.</summary>
+        public string FailureMessage => AppInformation.InstallFailedMessage;
+
+        /// <summary>Text shown on the message page.</summary>
+        public string MessagePageText => Read(() => FindControl(Page(Message), "textBox1").Text);
+
+        // --- message boxes
+
+        /// <summary>Answers, from now on, every message box whose text contains the part.</summary>
+        public void Answer(string textPart, DialogResult result) => standing.Add(new KeyValuePair<string, DialogResult>(textPart, result));
+
+        /// <summary>Waits for a message box whose text contains the part, answers it, returns its whole text.</summary>
+        public string AnswerMessageBox(string textPart, DialogResult result, TimeSpan? timeout = null)
+        {
+            string text = null;
+            WaitUntil(() =>
+            {
+                var box = OpenBoxes().FirstOrDefault(b => BoxText(b).Contains(textPart));
+                if (box == null) return false;
+                text = BoxText(box);
+                Click(box, result);
+                return true;
+            }, timeout ?? DefaultTimeout, "a message box with \"" + textPart + "\"", allowBoxes: true);
+            return text;
+        }
+
+        /// <summary>Message boxes now open (Mono's internal MessageBoxForm), not yet answered.</summary>
+        public List<Form> OpenBoxes() => OpenForms("MessageBoxForm").Where(f => !answered.Contains(f)).ToList();
+
+        /// <summary>Open forms of the type name (Application.OpenForms is changed by other threads: retried).</summary>
+        public static List<Form> OpenForms(string typeName)
+        {
+            for (int i = 0; ; i++)
+            {
+                try { return Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == typeName && f.IsHandleCreated).ToList(); }
+                catch (InvalidOperationException) when (i < 10) { Thread.Sleep(50); }
+            }
+        }
+
+        public static string BoxText(Form box) => (box.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(box) as string) ?? box.Text;
+
+        void Click(Form box, DialogResult result)
+        {
+            answered.Add(box);
+            MessageBoxes.Add(BoxText(box));
+            var buttons = box.GetType().GetField("buttons", BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(box) as Button[];
+            var button = buttons?.FirstOrDefault(b => b != null && b.DialogResult == result);
+            box.BeginInvoke(new Action(() => { if (button != null) button.PerformClick(); else box.DialogResult = result; }));
+        }
+
+
+        // --- clicking and typing
+
+        public void ClickNext() => ClickButton(Dialog, "buttonNext");
+        public void ClickCancel() => ClickButton(Dialog, "buttonCancel");
+        public bool NextEnabled => Read(() => ((Button)GetField(Dialog, "buttonNext")).Enabled);
+
+        /// <summary>
+        /// Clicks a button of the dialog, a page or a form, by field or control name, once enabled.
+        /// Posted, not waited for, so that a message box it opens can be answered.
+        /// </summary>
+        public void ClickButton(Control owner, string name)
+        {
+            var button = (Button)FindControl(owner, name);
+            WaitUntil(() => (bool)button.Invoke(new Func<bool>(() => button.Enabled && button.Visible)), TimeSpan.FromSeconds(30), name + " enabled");
+            button.BeginInvoke(new Action(button.PerformClick));
+        }
+
+        /// <summary>Types into a text box (or sets any control's Text) of a page or form.</summary>
+        public void Type(Control owner, string name, string text) => owner.Invoke(new Action(() => FindControl(owner, name).Text = text));
+
+        public void SetChecked(Control owner, string name, bool value) => owner.Invoke(new Action(() => ((CheckBox)FindControl(owner, name)).Checked = value));
+
+        /// <summary>Waits for an open form of the type name (e.g. "UserAuthDialog") and returns it.</summary>
+        public Form WaitForForm(string typeName, TimeSpan? timeout = null)
+        {
+            Form form = null;
+            WaitUntil(() => (form = OpenForms(typeName).FirstOrDefault()) != null, timeout ?? DefaultTimeout, "form " + typeName, allowBoxes: true);
+            return form;
+        }
+
+        /// <summary>A field of the control (designer fields such as textBox1), else a child control of that name.</summary>
+        public static Control FindControl(Control owner, string name)
+        {
+            if (GetField(owner, name) is Control c) return c;
+            return owner.Controls.Find(name, true).FirstOrDefault() ?? throw new ArgumentException("No control " + name + " in " + owner.Name);
+        }
+
+        /// <summary>Reads on the UI thread.</summary>
+        public T Read<T>(Func<T> read) => Dialog.InvokeRequired ? (T)Dialog.Invoke(read) : read();
+
+        /// <summary>Runs the action on the UI thread as the page leaves the screen (before the next page starts).</summary>
+        public void OnPageHidden(int index, Action action)
+        {
+            var page = Page(index);
+            bool done = false;
+            page.VisibleChanged += (s, e) => { if (!page.Visible && !done) { done = true; action(); } };
+        }
+
+        // --- the normal install, step by step
+
+        /// <summary>The system check with the WMI question answered Yes, up to the install folder page.</summary>
+        public void RunSystemCheck()
+        {
+            AnswerMessageBox(LangResourcesManager.GetString("Err_WMIError"), DialogResult.Yes);
+            WaitForPage(InstallDirectory);
+        }
+
+        /// <summary>Types the folder on the install folder page and goes on to the ready page.</summary>
+        public void ChooseFolder(string folder)
+        {
+            WaitForPage(InstallDirectory);
+            Type(Page(InstallDirectory), "textBox1", folder);
+            ClickNext();
+            WaitForPage(InstallReady);
+        }
+
+        /// <summary>From the ready page to the proxy page.</summary>
+        public void GoToProxyPage()
+        {
+            WaitForPage(InstallReady);
+            ClickNext();
+            WaitForPage(Proxy);
+        }
+
+        /// <summary>From the ready page: the connection test without a proxy, up to Next enabled.</summary>
+        public void ConnectWithoutProxy()
+        {
+            GoToProxyPage();
+            TestConnectionWithoutProxy();
+        }
+
+        /// <summary>On the proxy page: proxy unchecked, connection test, its success answered, Next enabled.</summary>
+        public void TestConnectionWithoutProxy()
+        {
+            SetChecked(Page(Proxy), "chk_setProxy", false);
+            ClickButton(Page(Proxy), "button1");
+            AnswerMessageBox(LangResourcesManager.GetString("Mes_ConnectionTestSuccess"), DialogResult.OK);
+            WaitUntil(() => NextEnabled, TimeSpan.FromSeconds(30), "Next after the connection test");
+        }
+
+        /// <summary>Download and installation after the connection test, up to the finish page.</summary>
+        public void DownloadAndInstall()
+        {
+            ClickNext();
+            WaitForPage(Finish, TimeSpan.FromMinutes(5));
+        }
+
+        /// <summary>The whole normal install into the folder, from the system check to the finish page.</summary>
+        public void RunNormalInstall(string folder)
+        {
+            RunSystemCheck();
+            ChooseFolder(folder);
+            ConnectWithoutProxy();
+            DownloadAndInstall();
+        }
+
+        // --- helpers
+
+        /// <summary>
+        /// Polls until the condition holds, answering boxes that Answer rules cover; fails with what the
+        /// run showed on a timeout, a UI thread error, the dialog's end or (unless allowBoxes) another box.
+        /// </summary>
+        public void WaitUntil(Func<bool> condition, TimeSpan timeout, string what, bool allowBoxes = false)
+        {
+            var watch = Stopwatch.StartNew();
+            DateTime boxSince = DateTime.MaxValue;
+            while (true)
+            {
+                if (uiError != null) throw new InvalidOperationException("Error in the UI thread while waiting for " + what, uiError);
+                foreach (var box in OpenBoxes())
+                {
+                    var rule = standing.FirstOrDefault(r => BoxText(box).Contains(r.Key));
+                    if (rule.Key != null) Click(box, rule.Value);
+                }
+                if (Dialog != null && Dialog.IsHandleCreated && condition()) return;
+                if (!IsRunning && uiThread != null) throw new InvalidOperationException("The dialog closed while waiting for " + what + Describe());
+                if (!allowBoxes && OpenBoxes().Any())
+                {
+                    if (boxSince == DateTime.MaxValue) boxSince = DateTime.Now;
+                    else if (DateTime.Now - boxSince > TimeSpan.FromSeconds(2))
+                        throw new InvalidOperationException("Unexpected message box while waiting for " + what + Describe());
+                }
+                if (watch.Elapsed > timeout) throw new TimeoutException("Timed out waiting for " + what + Describe());
+                Thread.Sleep(100);
+            }
+        }
+
+        string Describe()
+        {
+            string boxes = string.Join(" | ", OpenBoxes().Select(BoxText));
+            return string.Format(" (page {0}, open boxes: [{1}], answered: [{2}], failure: {3})",
+                Dialog?.IsHandleCreated == true ? CurrentIndex : -1, boxes, string.Join(" | ", MessageBoxes), FailureMessage);
+        }
+
+        public static object GetField(object target, string name) =>
+            target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)?.GetValue(target);
+
+
+        /// <summary>The manager's log, InsManager_*.log, in the log folder or in the given one (InstallLog).</summary>
+        public static string ManagerLog(string folder = null) =>
+            string.Join("\n", Directory.GetFiles(folder ?? LogDir, "InsManager_*.log").Select(File.ReadAllText));
+    }
+}
