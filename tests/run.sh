@@ -24,4 +24,4 @@ server=$!
 trap 'kill $server 2>/dev/null || true' EXIT
 
 xvfb-run -a mono "$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
-    tests/InsManager.Tests/bin/Debug/net48/InsManager.Tests.dll -parallel none -noshadow "$@"
+    tests/InsManager.Tests/bin/Debug/net48/InsManager.Tests.dll -parallel none -noshadow -noappdomain "$@"
