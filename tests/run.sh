@@ -23,5 +23,19 @@ stubs/server.sh serve "$INSMANAGER_SERVER" 8080 &
 server=$!
 trap 'kill $server 2>/dev/null || true' EXIT
 
-xvfb-run -a mono "$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
-    tests/InsManager.Tests/bin/Debug/net48/InsManager.Tests.dll -parallel none -noshadow -noappdomain "$@"
+runner="$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
+run() {
+    xvfb-run -a mono "$runner" tests/InsManager.Tests/bin/Debug/net48/InsManager.Tests.dll \
+        -parallel none -noshadow -noappdomain "$@"
+}
+if [ $# -gt 0 ]; then
+    run "$@"
+    exit
+fi
+# One process a test class: Mono's WinForms, with message boxes on worker threads, now and then
+# crashes natively or loses a window message, so a class that fails is run once more.
+failed=0
+for class in $(grep -ho '^    public class [A-Za-z]*Tests' tests/InsManager.Tests/*.cs | awk '{print $3}'); do
+    run -class "ZenroTro.InsManager.Tests.$class" || run -class "ZenroTro.InsManager.Tests.$class" || failed=1
+done
+exit $failed

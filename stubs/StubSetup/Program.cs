@@ -11,6 +11,7 @@
 //                     /l*v \"path\"); quotes and the backslashes before them are stripped.
 //   /uninstall (or /x) remove REGNAME under REGKEY instead of writing it.
 //   /exitcode=N        do nothing but the log and exit with N (a failing setup).
+//   /sleep=MS          wait MS milliseconds first (a long step, to cancel during it).
 // Anything else (/quiet, /norestart, ...) is only logged.
 using System;
 using System.Collections.Generic;
@@ -50,6 +51,12 @@ internal static class StubSetup
             else if (a.StartsWith("/exitcode=", StringComparison.OrdinalIgnoreCase))
             {
                 exitCode = int.Parse(a.Substring("/exitcode=".Length));
+            }
+            else if (a.StartsWith("/sleep=", StringComparison.OrdinalIgnoreCase))
+            {
+                int ms = int.Parse(a.Substring("/sleep=".Length));
+                log.AppendLine("sleeping " + ms + " ms");
+                System.Threading.Thread.Sleep(ms);
             }
             else if (!a.StartsWith("/") && a.IndexOf('=') > 0)
             {

@@ -70,6 +70,10 @@ namespace ZenroTro.InsManager.Tests
         /// <summary>As a new process: the program's statics, the variables it sets, default proxy, registry cache.</summary>
         public static void ResetProcess()
         {
+            // Fields without an initializer (InstallFailedMessage, Proxy*, InstallState...) keep their
+            // value through the type initializer: cleared first.
+            foreach (var f in typeof(AppInformation).GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).Where(f => !f.IsLiteral && !f.IsInitOnly))
+                f.SetValue(null, f.FieldType.IsValueType ? Activator.CreateInstance(f.FieldType) : null);
             typeof(AppInformation).TypeInitializer.Invoke(null, null);
             AppInformation.InstalledCad = null;
             foreach (var f in typeof(LogWriter).GetFields(BindingFlags.Static | BindingFlags.NonPublic))
@@ -144,7 +148,13 @@ namespace ZenroTro.InsManager.Tests
         // --- starting and stopping
 
         /// <summary>PreparePackage, then StartWithTempFolder.Open and Application.Run on an STA thread. Args: InsManager's switches.</summary>
-        public static DialogHarness Start(params string[] args)
+        public static DialogHarness Start(params string[] args) => StartWith(null, args);
+
+        /// <summary>
+        /// As Start; beforeRun runs on the dialog's thread after PreparePackage and Open (the config is
+        /// read) and before Application.Run starts the system check.
+        /// </summary>
+        public static DialogHarness StartWith(Action beforeRun, params string[] args)
         {
             PreparePackage();
             var h = new DialogHarness();
@@ -157,7 +167,10 @@ namespace ZenroTro.InsManager.Tests
                     BindSynchronizationContext();
                     h.Dialog = StartWithTempFolder.Open(TempDir, args);
                     opened.Set();
-                    if (h.Dialog != null) Application.Run(h.Dialog);
+                    if (h.Dialog == null) return;
+                    h.Record();
+                    beforeRun?.Invoke();
+                    Application.Run(h.Dialog);
                 }
                 catch (Exception ex) { uiError = ex; }
                 finally { opened.Set(); }
@@ -186,6 +199,41 @@ namespace ZenroTro.InsManager.Tests
         }
 
         public bool IsRunning => uiThread != null && uiThread.IsAlive;
+
+        /// <summary>The pages the pages asked for (TabChangeRequest: own index + step), in order; not Next clicks.</summary>
+        public List<int> PageRequests { get; } = new List<int>();
+        /// <summary>Whether the dialog's Shown event came (it was put on the screen).</summary>
+        public bool WasShown { get; private set; }
+
+        void Record()
+        {
+            Dialog.Shown += (s, e) => WasShown = true;
+            var pages = (BaseUserControl[])GetField(Dialog, "pages");
+            // Put before the dialog's handler, which may show a page that asks for the next one.
+            var field = typeof(BaseUserControl).GetField("TabPageChangeRequest", BindingFlags.Instance | BindingFlags.NonPublic);
+            foreach (var page in pages)
+            {
+                BaseUserControl.TabPageChangeRequestEventHandler record = (sender, step) => { lock (PageRequests) PageRequests.Add(Array.IndexOf(pages, sender) + step); };
+                field.SetValue(page, Delegate.Combine(record, (Delegate)field.GetValue(page)));
+            }
+        }
+
+        /// <summary>Waits for the dialog to close by itself (its thread ends), answering boxes Answer rules cover.</summary>
+        public void WaitForExit(TimeSpan timeout)
+        {
+            var watch = Stopwatch.StartNew();
+            while (IsRunning)
+            {
+                if (uiError != null) throw new InvalidOperationException("Error in the UI thread while waiting for the dialog to close", uiError);
+                foreach (var box in OpenBoxes())
+                {
+                    var rule = standing.FirstOrDefault(r => BoxText(box).Contains(r.Key));
+                    if (rule.Key != null) Click(box, rule.Value);
+                }
+                if (watch.Elapsed > timeout) throw new TimeoutException("The dialog did not close by itself" + Describe());
+                Thread.Sleep(100);
+            }
+        }
 
         /// <summary>Answers open boxes with OK, closes the dialog on any page, waits for its thread.</summary>
         public void Dispose()
@@ -331,6 +379,9 @@ namespace ZenroTro.InsManager.Tests
         public void ChooseFolder(string folder)
         {
             WaitForPage(InstallDirectory);
+            // currentIndex is set before the page's PageShown fills the box (empty until then).
+            var box = FindControl(Page(InstallDirectory), "textBox1");
+            WaitUntil(() => Read(() => box.Text) != "", TimeSpan.FromSeconds(30), "the install folder page's PageShown");
             Type(Page(InstallDirectory), "textBox1", folder);
             ClickNext();
             WaitForPage(InstallReady);
