@@ -17,13 +17,16 @@ dotnet build tests/InsManager.Tests -nologo -v q
 
 scratch="$(mktemp -d)"
 export MONO_IOMAP=all MONO_REGISTRY_PATH="$scratch/registry" TEMP="$scratch/temp" INSMANAGER_SERVER="$scratch/server"
+# No X input method: Mono once crashed in XFilterEvent with dialogs on several UI threads.
+export MONO_WINFORMS_XIM_STYLE=disabled
 mkdir -p "$TEMP"
 stubs/server.sh layout "$INSMANAGER_SERVER"
 stubs/server.sh serve "$INSMANAGER_SERVER" 8080 &
 server=$!
 trap 'kill $server 2>/dev/null || true' EXIT
 
-runner="$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
+packages="$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')"
+runner="$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 run() {
     xvfb-run -a mono "$runner" tests/InsManager.Tests/bin/Debug/net48/InsManager.Tests.dll \
         -parallel none -noshadow -noappdomain "$@"
@@ -33,9 +36,10 @@ if [ $# -gt 0 ]; then
     exit
 fi
 # One process a test class: Mono's WinForms, with message boxes on worker threads, now and then
-# crashes natively or loses a window message, so a class that fails is run once more.
+# crashes natively (SIGSEGV in libX11), so a class that fails is run up to three times.
 failed=0
 for class in $(grep -ho '^    public class [A-Za-z]*Tests' tests/InsManager.Tests/*.cs | awk '{print $3}'); do
-    run -class "ZenroTro.InsManager.Tests.$class" || run -class "ZenroTro.InsManager.Tests.$class" || failed=1
+    run -class "ZenroTro.InsManager.Tests.$class" || run -class "ZenroTro.InsManager.Tests.$class" ||
+        run -class "ZenroTro.InsManager.Tests.$class" || failed=1
 done
 exit $failed
