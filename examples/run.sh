@@ -26,6 +26,8 @@ eval "$(stubs/seed.sh - betacad "$scratch/BetaCAD")"
 mkdir -p "$bin/ALBERIO" "$temp/ALBERIO"
 cp -r "$scratch/server/ALBERIO/Uninstall" "$bin/ALBERIO/"
 cp "$scratch/server/ALBERIO/chklist.txt" "$temp/ALBERIO/"
+# A silent install does not download: the package must already be in the temp folder.
+case " $* " in *" /qn "*) cp -r "$scratch/server/." "$temp/" ;; esac
 
 if [ -n "${DISPLAY:-}" ]; then
     mono "$bin/StartWithTempFolder.exe" "$temp" "$@"

@@ -1,9 +1,9 @@
 // Stand-in for the database import that an edition's <dbimport> runs after the DB data is copied
 // to %INSTALLDIR%\Frames\DBData (InsManager starts it with UseShellExecute false and writes its
 // standard output to <install folder>\Frames\LogFile\DB.log).
-// Arguments: .sql files, or folders whose *.sql files are taken, in the order given. For each file
-// it prints the statements it would import (split at ';' and at GO lines, -- comment lines left out). Exit code 0, or 2 when a
-// file or folder it is pointed at is missing, 1 when it was given none.
+// Arguments: .sql files, in the order given. For each file it prints the statements it would import
+// (split at ';' and at GO lines, -- comment lines left out). Exit code 0, or 2 when a file it is
+// pointed at is missing, 1 when it was given none.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -18,11 +18,7 @@ internal static class StubDbImport
         foreach (string arg in args)
         {
             string path = Path.DirectorySeparatorChar == '/' ? arg.Replace('\\', '/') : arg;
-            if (Directory.Exists(path))
-            {
-                files.AddRange(Directory.GetFiles(path, "*.sql").OrderBy(f => f, StringComparer.OrdinalIgnoreCase));
-            }
-            else if (File.Exists(path))
+            if (File.Exists(path))
             {
                 files.Add(path);
             }

@@ -162,8 +162,8 @@ internal static class StubSetup
         RegistryKey root;
         switch (hive.ToUpperInvariant())
         {
-            case "HKEY_LOCAL_MACHINE": case "HKLM": root = Registry.LocalMachine; break;
-            case "HKEY_CURRENT_USER": case "HKCU": root = Registry.CurrentUser; break;
+            case "HKEY_LOCAL_MACHINE": root = Registry.LocalMachine; break;
+            case "HKEY_CURRENT_USER": root = Registry.CurrentUser; break;
             default: throw new ArgumentException("unknown hive: " + hive);
         }
         return root.OpenSubKey(sub, true);

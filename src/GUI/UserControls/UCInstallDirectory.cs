@@ -41,10 +41,7 @@ namespace ZenroTro.InsManager.GUI.UserControls
             string path = this.textBox1.Text.Trim();
             try
             {
-                if (string.IsNullOrEmpty(path) || path.IndexOfAny(Path.GetInvalidPathChars()) >= 0)
-                {
-                    throw new ArgumentException(path);
-                }
+                // GetFullPath throws on an empty or invalid path.
                 Path.GetFullPath(path);
             }
             catch (Exception ex)
