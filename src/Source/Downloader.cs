@@ -30,7 +30,7 @@ namespace ZenroTro.InsManager.Source
         public event DownloadedSizeChangeEventHandler DownloadedSizeChange;
         public event DownloadCompleteEventHandler DownloadComplete;
 
-        public async Task<bool> DownloadFileAsync(string url, string filePath)
+        public async Task<bool> DownloadFileAsync(string url, string filePath, CancellationToken token = default(CancellationToken))
         {
             LogWriter.WriteLine(LogType.Debug, "Call Downloader.DownloadFileAsync()");
 
@@ -60,6 +60,7 @@ namespace ZenroTro.InsManager.Source
                 timer.Interval = TIMER_INTERVAL;
                 Thread th = null;
                 int timeoutcount = 0;
+                timeout = false;
                 try
                 {
                     using (var fs = new FileStream(filePath, FileMode.OpenOrCreate))
@@ -81,10 +82,16 @@ namespace ZenroTro.InsManager.Source
                         using (var stream = response.GetResponseStream())
                         {
                             // Appends after the bytes already on disk, so the new data follows the
-                            // partial file.
+                            // partial file. A server that ignores the range sends the whole file,
+                            // which then replaces the partial data.
+                            if (((HttpWebResponse)response).StatusCode != HttpStatusCode.PartialContent)
+                            {
+                                fs.SetLength(0);
+                            }
                             fs.Seek(0, SeekOrigin.End);
 
-                            CancellationTokenSource cancel = new CancellationTokenSource();
+                            // The caller's token cancels the copy as a stall does.
+                            CancellationTokenSource cancel = CancellationTokenSource.CreateLinkedTokenSource(token);
 
                             th = new Thread(new ThreadStart(() =>
                             {
@@ -97,7 +104,7 @@ namespace ZenroTro.InsManager.Source
                                     if (current != before)
                                     {
                                         timeoutcount = 0;
-                                        DownloadedSizeChange(current, maxsize);
+                                        DownloadedSizeChange?.Invoke(current, maxsize);
                                         before = current;
                                     }
                                     else if (++timeoutcount > TIMER_MAX_TIMEOUT && !timeout)
@@ -120,7 +127,7 @@ namespace ZenroTro.InsManager.Source
 
                             fs.Flush();
 
-                            DownloadComplete(maxsize);
+                            DownloadComplete?.Invoke(maxsize);
                             return true;
                         }
                     }
@@ -153,7 +160,8 @@ namespace ZenroTro.InsManager.Source
                 }
                 catch (Exception e)
                 {
-                    if (timeout && counter > Downloader.MAX_RETRY_COUNT)
+                    // A stall on the last attempt, or the caller's cancel, ends the retries.
+                    if ((timeout && counter >= Downloader.MAX_RETRY_COUNT - 1) || token.IsCancellationRequested)
                     {
                         throw new Exception(string.Format("Download time out : {0}", url));
                     }
@@ -216,6 +224,10 @@ namespace ZenroTro.InsManager.Source
 
                         using (var stream = response.GetResponseStream())
                         {
+                            if (((HttpWebResponse)response).StatusCode != HttpStatusCode.PartialContent)
+                            {
+                                fs.SetLength(0);
+                            }
                             fs.Seek(0, SeekOrigin.End);
 
                             // On a stall the file is closed. This makes CopyTo throw, and the

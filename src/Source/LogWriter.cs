@@ -201,11 +201,11 @@ namespace ZenroTro.InsManager.Source
 
                 if (m_LeftPosition == 0)
                 {
-                    writedata = DateTime.Now.ToString() + " : "  + string.Format(message, param);
+                    writedata = DateTime.Now.ToString() + " : "  + (param.Length == 0 ? message : string.Format(message, param));
                 }
                 else
                 {
-                    writedata = string.Format(message, param) ;
+                    writedata = (param.Length == 0 ? message : string.Format(message, param)) ;
                 }
 
                 writedata = writedata.ExpandEnviromentVariables();
@@ -261,11 +261,11 @@ namespace ZenroTro.InsManager.Source
                 if (m_LeftPosition == 0)
                 {
                     writedata = DateTime.Now.ToString() + " : [" + Enum.GetName(typeof(LogType), type) + "] " +
-                                string.Format(message, param);
+                                (param.Length == 0 ? message : string.Format(message, param));
                 }
                 else
                 {
-                    writedata = string.Format(message, param);
+                    writedata = (param.Length == 0 ? message : string.Format(message, param));
                 }
 
                 writedata = writedata.ExpandEnviromentVariables();
@@ -316,7 +316,8 @@ namespace ZenroTro.InsManager.Source
                 Directory.CreateDirectory(destDir);
             }
 
-            foreach (string fromPath in Directory.GetFiles(LogOutputPath, "*.log"))
+            // Without a log folder (its setup or a write failed) there is nothing to move.
+            foreach (string fromPath in string.IsNullOrEmpty(LogOutputPath) ? new string[0] : Directory.GetFiles(LogOutputPath, "*.log"))
             {
                 string fileName = Path.GetFileName(fromPath);
                 string toPath = Path.Combine(destDir, fileName);
