@@ -107,9 +107,10 @@ namespace ZenroTro.InsManager
 					// covers that gap.
 					if (StartDotNetInstaller())
 					{
-						// 成功時再起動オプションをつけて再起動
+						// 成功時再起動オプションをつけて再起動（起動時のオプションは引用符で囲んで引き継ぐ）
 						LogWriter.WriteLine("Application restart");
-						Process.Start(Assembly.GetExecutingAssembly().Location, "/restart");
+						Process.Start(Assembly.GetExecutingAssembly().Location,
+							string.Join(" ", args.Select(a => "\"" + System.Text.RegularExpressions.Regex.Replace(a, @"(\\+)$", "$1$1") + "\"")) + " /restart");
 					}
 					return;
 				}
@@ -125,8 +126,8 @@ namespace ZenroTro.InsManager
 					return;
 				}
 				
-				// /restart is only passed by the relaunch above, after the .NET setup returned
-				// 3010, so an OS reboot is still owed.
+				// /restart is only passed by the relaunch above, after the .NET setup succeeded, so
+				// an OS reboot is treated as owed.
 				if (args != null && args.Contains("/restart"))
 				{
 					AppInformation.NeedOSReboot = true;
@@ -275,9 +276,9 @@ namespace ZenroTro.InsManager
 				var ps = Process.Start(psInfo);
 				ps.WaitForExit();
 				LogWriter.WriteLine("Return Code = {0}", ps.ExitCode);
-				// Only 3010 (success, restart required) is accepted; every other exit code, 0
-				// included, is reported as a failure.
-				if (ps.ExitCode != 3010)
+				// 0 (success) and 3010 (success, restart required) are accepted; every other exit
+				// code is reported as a failure.
+				if (ps.ExitCode != 0 && ps.ExitCode != 3010)
 				{
 					LogWriter.WriteLine(LogType.Error, "Install failed .NET Framework 4.5");
 					MessageBox.Show(string.Format("Failed installation.\r\nMicrosoft .NET Framework 4.5\r\nExit Code = {0}", ps.ExitCode), AppInformation.DialogTitle, MessageBoxButtons.OK, MessageBoxIcon.Hand);

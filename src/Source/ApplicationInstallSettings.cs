@@ -48,8 +48,8 @@ namespace ZenroTro.InsManager.Source
                     PRODUCTNAME);
 
 
-                // 書き込み権限
-                var managerAccessRule = new FileSystemAccessRule(Everyone, FileSystemRights.FullControl, AccessControlType.Allow);
+                // 読み取り権限（書き込みは管理者だけ）
+                var managerAccessRule = new FileSystemAccessRule(Everyone, FileSystemRights.ReadAndExecute, AccessControlType.Allow);
 
                 // アプリ名
                 string appName = Enum.GetName(typeof(ApplicationName), applicationName);
@@ -59,7 +59,7 @@ namespace ZenroTro.InsManager.Source
                 if (!Directory.Exists(dirPath))
                 {
                     Directory.CreateDirectory(dirPath);
-                    // 両方のフォルダのアクセス制限を \\User から解く
+                    // 全ユーザーが読めるようにする
                     var dirMgrSec = Directory.GetAccessControl(dirPath);
                     dirMgrSec.AddAccessRule(managerAccessRule);
                     Directory.SetAccessControl(dirPath, dirMgrSec);
@@ -105,8 +105,8 @@ namespace ZenroTro.InsManager.Source
                Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
                PRODUCTNAME);
 
-                var managerAccessRule = new FileSystemAccessRule(Everyone, FileSystemRights.FullControl, AccessControlType.Allow);
-
+                // 読み取り権限（書き込みは管理者だけ）
+                var managerAccessRule = new FileSystemAccessRule(Everyone, FileSystemRights.ReadAndExecute, AccessControlType.Allow);
 
                 string filePath = string.Format(@"{0}\{1}", dirPath, COMMONINFOFILENAME);
 
@@ -114,7 +114,7 @@ namespace ZenroTro.InsManager.Source
                 if (!Directory.Exists(dirPath))
                 {
                     Directory.CreateDirectory(dirPath);
-                    // 両方のフォルダのアクセス制限を \\User から解く
+                    // 全ユーザーが読めるようにする
                     var dirMgrSec = Directory.GetAccessControl(dirPath);
                     dirMgrSec.AddAccessRule(managerAccessRule);                                       
                     Directory.SetAccessControl(dirPath, dirMgrSec);
@@ -161,7 +161,7 @@ namespace ZenroTro.InsManager.Source
                 {
                     using(var fs = new FileStream(p, FileMode.Open, FileAccess.Read))
                     {
-                        byte[] buf = new byte[1024];
+                        byte[] buf = new byte[fs.Length];
                         int read = fs.Read(buf, 0, buf.Length);
 
                         var ms = new MemoryStream(buf, 0, read);
@@ -320,14 +320,14 @@ namespace ZenroTro.InsManager.Source
 
                 string filePath = string.Format(@"{0}\{1}", dirPath, PROPERTIESFILENAME);
 
-                // 書き込み権限
-                var managerAccessRule = new FileSystemAccessRule(Everyone, FileSystemRights.FullControl, AccessControlType.Allow);
+                // 読み取り権限（書き込みは管理者だけ）
+                var managerAccessRule = new FileSystemAccessRule(Everyone, FileSystemRights.ReadAndExecute, AccessControlType.Allow);
 
                 // フォルダがなかったら作る
                 if (!Directory.Exists(dirPath))
                 {
                     Directory.CreateDirectory(dirPath);
-                    // 両方のフォルダのアクセス制限を \\User から解く
+                    // 全ユーザーが読めるようにする
                     var dirMgrSec = Directory.GetAccessControl(dirPath);
                     dirMgrSec.AddAccessRule(managerAccessRule);
                     Directory.SetAccessControl(dirPath, dirMgrSec);

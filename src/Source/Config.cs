@@ -393,7 +393,11 @@ namespace ZenroTro.InsManager.Source
             RegKeys = new Dictionary<string, RegKey>();
             foreach (var key in AllRegKeyList)
             {
-                RegKeys[key.ID] = key;
+                // A component without a registry element, or a key without an id, has nothing to look up.
+                if (key.ID != null)
+                {
+                    RegKeys[key.ID] = key;
+                }
             }
 
         }

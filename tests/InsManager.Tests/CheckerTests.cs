@@ -176,8 +176,8 @@ namespace ZenroTro.InsManager.Tests
         }
 
         [Theory]
-        [InlineData(null, true)] // true means "not installed"
-        [InlineData("/opt/icad", false)]
+        [InlineData(null, false)]
+        [InlineData("/opt/icad", true)]
         public void CheckEnvironmentValueInstalledReadsIcadDir(string icadDir, bool expected)
         {
             Environment.SetEnvironmentVariable("ICADDIR", icadDir);

@@ -353,9 +353,9 @@ namespace ZenroTro.InsManager.GUI.UserControls
                                 {
                                     LogWriter.Write(@"Check {0} {1} --- ", cad.Name, cadVersion.Name);
 
-                                    // When this returns true, the CAD is treated as absent for
-                                    // this entry and the version is not read.
-                                    if (VersionGetter.CheckEnvironmentValueInstalled())
+                                    // Without ICADDIR the CAD is treated as absent for this entry
+                                    // and the version is not read.
+                                    if (!VersionGetter.CheckEnvironmentValueInstalled())
                                     {
                                         LogWriter.WriteLine(@"No");
                                         continue;
@@ -665,7 +665,8 @@ namespace ZenroTro.InsManager.GUI.UserControls
                             // Every ID in NeedComponent must exist in ComponentList; First throws
                             // otherwise, and nothing here catches it.
                             Source.Config.Component componentCfg = AppInformation.ApplicationConfig.ComponentList.First(tmp => tmp.ID == componentID);
-                            var check = AppInformation.ApplicationConfig.RegKeys[componentCfg.Reg.ID];
+                            // A component without a registry check counts as not installed.
+                            var check = componentCfg.Reg.ID != null ? AppInformation.ApplicationConfig.RegKeys[componentCfg.Reg.ID] : componentCfg.Reg;
 
                             // すでにインストールしてあるものはスキップ
                             if (!check.Installed)

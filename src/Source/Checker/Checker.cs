@@ -569,7 +569,7 @@ namespace ZenroTro.InsManager.Source.Checker
             LogWriter.WriteLine(LogType.Debug, "Call Checker.CheckCPU()");
 
             IEnumerable<CheckInfomation> checkInfos = checkInfomationList.Where(tmp => { return tmp.Category == CheckCategory.CPU; });
-            List<string> cpuNames = GetInstalledCPUList();
+            List<string> cpuNames = GetInstalledCPUList() ?? new List<string>();
 
             foreach (CheckInfomation info in checkInfos)
             {
@@ -606,7 +606,7 @@ namespace ZenroTro.InsManager.Source.Checker
             LogWriter.WriteLine(LogType.Debug, "Call Checker.CheckGPU()");
 
             IEnumerable<CheckInfomation> checkInfos = checkInfomationList.Where(tmp => { return tmp.Category == CheckCategory.GPU; });
-            List<string> gpuNames = GetInstalledGPUList();
+            List<string> gpuNames = GetInstalledGPUList() ?? new List<string>();
 
             foreach (var info in checkInfos)
             {

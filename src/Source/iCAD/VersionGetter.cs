@@ -44,7 +44,7 @@ namespace ZenroTro.InsManager.Source.iCAD
                                                 ENVIRONMENTNAME_ICADDIR, iCADDIR);
 
             //文字列が空の場合はインストールされていないと判定する
-            return string.IsNullOrEmpty(iCADDIR);
+            return !string.IsNullOrEmpty(iCADDIR);
         }
 
         /// <summary>
