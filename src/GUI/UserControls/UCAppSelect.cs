@@ -36,8 +36,8 @@ namespace ZenroTro.InsManager.GUI.UserControls
             {
                 foreach (ZenroTro.InsManager.Source.Config.Component c in ZenroTro.InsManager.Source.AppInformation.ApplicationConfig.ComponentList)
                 {
-                    // A duplicate component ID throws here. The empty catch then leaves the tree
-                    // unbuilt.
+                    // A duplicate component ID throws here. The catch then shows the exception and
+                    // leaves the tree unbuilt.
                     this.ComponentList.Add(c.ID, c);
                 }
 
@@ -81,9 +81,9 @@ namespace ZenroTro.InsManager.GUI.UserControls
                 // No plus/minus buttons are shown, so every level is expanded up front.
                 this.treeView1.ExpandAll();
             }
-            catch
+            catch (Exception ex)
             {
-                //何もしない
+                MessageBox.Show(ex.ToString());
             }
         }
 
@@ -235,10 +235,9 @@ namespace ZenroTro.InsManager.GUI.UserControls
                                         }
                                     }
 
-                                    if (appExec.Editions.Count > 0)
+                                    // Only the AppExec that holds the checked edition installs it.
+                                    if (appExec.Editions.Any(tmp => tmp.Name == childNode.Text))
                                     {
-                                        // Each AppExec with editions must contain the checked
-                                        // node's name, or First throws.
                                         ZenroTro.InsManager.Source.Config.Application.AppExec.Edition ed = appExec.Editions.First(tmp => tmp.Name == childNode.Text);
 
                                         ProcessStartInfo psi = new ProcessStartInfo();
@@ -270,9 +269,9 @@ namespace ZenroTro.InsManager.GUI.UserControls
                 sb.AppendLine("---RAPiD Designアプリケーション");
                 foreach (var comp in ZenroTro.InsManager.Source.AppInformation.InstallDict)
                 {
-                    // Keys containing "for" are printed indented as edition lines. Other keys are
-                    // printed as top-level bullets.
-                    if (comp.Key.Contains("for"))
+                    // Edition keys are printed indented. Application keys are printed as top-level
+                    // bullets.
+                    if (!this.ApplicationList.ContainsKey(comp.Key))
                     {
                         sb.Append("  -");
                     }
@@ -283,7 +282,7 @@ namespace ZenroTro.InsManager.GUI.UserControls
                     sb.AppendLine(comp.Key);
                 }
 
-                MessageBox.Show(sb.ToString());
+                LogWriter.WriteLine(LogType.Debug, sb.ToString());
             }
             catch (Exception ex)
             {

@@ -39,12 +39,11 @@ namespace ZenroTro.InsManager.GUI.UserControls
         /// </summary>
         private Dictionary<string, string> hashValue = new Dictionary<string, string>();
 
-        //BGで動かすのでスレッド操作ができない（スレッド終了とか）ので、InvokeでUIスレッドからスレッド操作を行う。
-        //ダウンロードが止まったらスレッド変数内でAbortし、UIスレッドから終了させる。
+        //ダウンロードが止まったらUIスレッドのハートビートからダウンロードをキャンセルさせる。
         private int NoDownloadCount = 0;
         private readonly int MAXTIMEOUTCOUNT = 12;
         private readonly int MAXTIMEOUTWAIT = 3000;
-        private Thread workerThread;
+        private CancellationTokenSource downloadCancel = new CancellationTokenSource();
 
         //ダウンロード状態更新
         private DateTime lastUpdate;
@@ -140,10 +139,7 @@ namespace ZenroTro.InsManager.GUI.UserControls
         /// </summary>
         private async void bgDownloader_DoWork(object sender, DoWorkEventArgs e)
         {
-            workerThread = Thread.CurrentThread;
-            DownloadHashValue();
-
-            if(!ProcessCalcDownloadFileSize())
+            if(!DownloadHashValue() || !ProcessCalcDownloadFileSize())
             {
                 return;
             }
@@ -166,6 +162,7 @@ namespace ZenroTro.InsManager.GUI.UserControls
                     downloadURL = Path.Combine(downloadDirPath, p.Value.FileName.Replace("\\", "/"));
                     if (!CalcDownloadFileSize(p.Value.FileName, downloadURL))
                     {
+                        Invoke(new Action(() => HeartBeat.Stop()));
                         TabChangeRequest(3);
                         timer1.Stop();
                         // Downloadに失敗したとき
@@ -207,6 +204,7 @@ namespace ZenroTro.InsManager.GUI.UserControls
                             downloadURL = Path.Combine(downloadDirPath, fileData).Replace("\\", "/");
                             if (!CalcDownloadFileSize(fileData, downloadURL, true))
                             {
+                                Invoke(new Action(() => HeartBeat.Stop()));
                                 TabChangeRequest(3);
                                 timer1.Stop();
                                 // Downloadに失敗したとき
@@ -270,7 +268,7 @@ namespace ZenroTro.InsManager.GUI.UserControls
                     }
 
                     LogWriter.WriteLine("Download start : {0}", downloadURL);
-                    CancellationTokenSource cts = new CancellationTokenSource();
+                    CancellationTokenSource cts = downloadCancel;
 
                     Task<bool> task = Download(p.Key, downloadURL, path, cts.Token);
                     bool ret = await task;
@@ -338,7 +336,7 @@ namespace ZenroTro.InsManager.GUI.UserControls
                             }
 
                             LogWriter.WriteLine("Download start : {0}", downloadURL);
-                            CancellationTokenSource cts = new CancellationTokenSource();
+                            CancellationTokenSource cts = downloadCancel;
 
                             Task<bool> task = Download(fileData, downloadURL, path, cts.Token, true);
                             bool ret = await task;
@@ -356,12 +354,14 @@ namespace ZenroTro.InsManager.GUI.UserControls
                     {
                         LogWriter.WriteLine(LogType.Error, e.Message);
                         LogWriter.WriteLine(LogType.Error, e.StackTrace);
+                        throw;
                     }
                     progressIndex++;
                 }
             }
             catch(Exception e)
             {
+                Invoke(new Action(() => HeartBeat.Stop()));
                 TabChangeRequest(3);
                 timer1.Stop();
                 LogWriter.WriteLine(LogType.Error, e.Message);
@@ -429,6 +429,7 @@ namespace ZenroTro.InsManager.GUI.UserControls
                         
                     }
                     // 404以外はDownloadしようとしてるので、エラー
+                    response.Close();
                 }
             }
             catch (Exception e)
@@ -465,7 +466,7 @@ namespace ZenroTro.InsManager.GUI.UserControls
                 {
                     bytesReceive += max;
                 };
-                await downloader.DownloadFileAsync(downloadURL, dstFilePath);
+                await downloader.DownloadFileAsync(downloadURL, dstFilePath, token);
                 return ret;
             }
             catch (WebException ex)
@@ -657,7 +658,7 @@ namespace ZenroTro.InsManager.GUI.UserControls
         /// <summary>
         /// ハッシュ値ダウンロード
         /// </summary>
-        private void DownloadHashValue()
+        private bool DownloadHashValue()
         {
             string revTmpPath = Path.Combine(AppInformation.InstallTempDirectory, @"hashValue.csv");
             WebConnectType type = WebConnectType.Production;
@@ -673,6 +674,11 @@ namespace ZenroTro.InsManager.GUI.UserControls
                         while (!sr.EndOfStream)
                         {
                             string[] items = sr.ReadLine().Split(',');
+                            // 「パス,ハッシュ値」でない行（空行など）は飛ばす
+                            if (items.Length < 2)
+                            {
+                                continue;
+                            }
                             // CSVの各データ（前後のダブルクォーテーションを除去して格納する）
                             items[0] = items[0].Replace("\"", string.Empty);
                             items[1] = items[1].Replace("\"", string.Empty);
@@ -681,12 +687,22 @@ namespace ZenroTro.InsManager.GUI.UserControls
                     }
                 }
             }
-            catch{}
+            catch (Exception ex)
+            {
+                // ハッシュ一覧がないとコンテンツを決められないので、失敗画面に遷移
+                AppInformation.InstallFailedMessage = ex.Message;
+                LogWriter.WriteLine(LogType.Error, ex.Message);
+                Invoke(new Action(() => HeartBeat.Stop()));
+                TabChangeRequest(3);
+                timer1.Stop();
+                return false;
+            }
+            return true;
         }
 
         /// <summary>
         /// ダウンロード終了時のコールバック
-        /// ダウンロードが止まったらスレッド変数内でAbortし、UIスレッドから終了させる。
+        /// ダウンロードが止まったらダウンロードをキャンセルし、失敗画面に遷移させる。
         /// </summary>
         private void HeartBeat_Tick(object sender, EventArgs e)
         {
@@ -701,7 +717,7 @@ namespace ZenroTro.InsManager.GUI.UserControls
             if (NoDownloadCount > MAXTIMEOUTCOUNT)
             {
                 // ハートビートで決める
-                workerThread.Abort();
+                downloadCancel.Cancel();
 
                 AppInformation.InstallFailedMessage = "Download timed out.";
                 AppInformation.InstallState = InstallState.Failed;

@@ -412,6 +412,7 @@ namespace ZenroTro.InsManager.GUI.UserControls
                                     AppInformation.ApplicationConfig.UpdateRegKeyState(target);
                                     AppInformation.InstalledApplicationAlive = true;
                                     LogWriter.WriteLine(@"Installed");
+                                    continue;
                                 }
 
 
@@ -508,8 +509,10 @@ namespace ZenroTro.InsManager.GUI.UserControls
                                 }
 
                             }
-                            catch (Exception)
+                            catch (Exception ex)
                             {
+                                LogWriter.WriteLine(LogType.Error, ex.Message);
+                                LogWriter.WriteLine(LogType.Debug, ex.ToString());
                             }
                         }
                     }
@@ -609,7 +612,7 @@ namespace ZenroTro.InsManager.GUI.UserControls
 
                             // An edition is queued only while its first check reads as not
                             // installed.
-                            if (!check.Installed && !AppInformation.InstallDict.ContainsKey(app.Name + @" " + edition.Name))
+                            if (!check.Installed && !AppInformation.InstallDict.ContainsKey(edition.Name))
                             {
                                 ProcessStartInfo startInfo = new ProcessStartInfo();
                                 startInfo.FileName = LogWriter.ExpandEnviromentVariables(edition.ExecutePath);

@@ -135,6 +135,7 @@ namespace ZenroTro.InsManager.GUI.UserControls
                 // The page is shown only after the using block has closed the writer, so the
                 // browser reads a complete file.
                 webBrowser1.Navigate(filename, false);
+                return true;
             }
             catch (Exception ex)
             {

@@ -227,7 +227,7 @@ namespace ZenroTro.InsManager.GUI.UserControls
                     {
                         string url = progkvp.Value.FileName;
                         string name = url.Split('/').Reverse().ToArray()[0];
-                        string path = tempFolder + name;
+                        string path = Path.Combine(tempFolder, name);
                         WebClient.DownloadFile(url, path);
                         progkvp.Value.FileName = path;
                         progkvp.Value.Verb = "open";
@@ -334,7 +334,7 @@ namespace ZenroTro.InsManager.GUI.UserControls
                             LogWriter.WriteLine("Unzip : {0}", zip);
 
                             float counter = 0;
-                            ZipArchive zipList = ZipFile.OpenRead(zip);
+                            using (ZipArchive zipList = ZipFile.OpenRead(zip))
                             foreach (ZipArchiveEntry entry in zipList.Entries)
                             {
                                 if (this.bgInstaller.CancellationPending)
@@ -400,7 +400,6 @@ namespace ZenroTro.InsManager.GUI.UserControls
                                     }));
                                 }
                             }
-                            zipList.Dispose();
 
                             zipcount++;
                         }
@@ -413,6 +412,7 @@ namespace ZenroTro.InsManager.GUI.UserControls
                         LogWriter.WriteLine(LogType.Error, support.Key);
                         LogWriter.WriteLine(LogType.Debug, ex.ToString());
 
+                        AppInformation.InstallState = InstallState.Failed;
                         AppInformation.InstallFailedMessage = string.Format("Failed to copy the content file.\r\n{0}", support.Key);
                         return;
                     }
@@ -591,10 +591,10 @@ namespace ZenroTro.InsManager.GUI.UserControls
                     }
                     if (AppInformation.InstallState == InstallState.Successfull)
                     {
-                        // 一式に正しい書き込み権限を与える
+                        // 一式を全ユーザーが読み取り・実行できるようにする（書き換えは管理者だけ）
                         DirectorySecurity security = Directory.GetAccessControl(AppInformation.SelectInstallDirectory);
                         FileSystemAccessRule rule = new FileSystemAccessRule(
-                            new SecurityIdentifier(WellKnownSidType.WorldSid, null), FileSystemRights.FullControl,
+                            new SecurityIdentifier(WellKnownSidType.WorldSid, null), FileSystemRights.ReadAndExecute,
                             InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, PropagationFlags.None,
                             AccessControlType.Allow);
                         security.AddAccessRule(rule);
@@ -876,6 +876,7 @@ namespace ZenroTro.InsManager.GUI.UserControls
                     LogWriter.WriteLine(LogType.Debug, "{0}", txt);
 
                     fil.Seek(0, SeekOrigin.Begin);
+                    fil.SetLength(0);
                     sw.Write(txt);
                 }
             }

@@ -159,15 +159,17 @@ namespace ZenroTro.InsManager.GUI.UserControls
                 {
                     System.Xml.Serialization.XmlSerializer cs =
                         new System.Xml.Serialization.XmlSerializer(typeof(Config));
-                    System.IO.StreamReader sr =
-                        new System.IO.StreamReader(scopy, System.Text.Encoding.UTF8);
-                    // The DTD is ignored and there is no resolver, so the downloaded XML cannot
-                    // make the reader fetch external entities.
-                    System.Xml.XmlReader xr = System.Xml.XmlReader.Create(sr,
-                        new System.Xml.XmlReaderSettings { DtdProcessing = System.Xml.DtdProcessing.Ignore, XmlResolver = null });
-                    Config conf = cs.Deserialize(xr) as Config;
+                    Config conf;
+                    using (System.IO.StreamReader sr =
+                        new System.IO.StreamReader(scopy, System.Text.Encoding.UTF8))
+                    {
+                        // The DTD is ignored and there is no resolver, so the downloaded XML cannot
+                        // make the reader fetch external entities.
+                        System.Xml.XmlReader xr = System.Xml.XmlReader.Create(sr,
+                            new System.Xml.XmlReaderSettings { DtdProcessing = System.Xml.DtdProcessing.Ignore, XmlResolver = null });
+                        conf = cs.Deserialize(xr) as Config;
+                    }
                     conf.RegKeyList();
-                    sr.Close();
 
                     //ターゲットになるCPU情報がない場合はx64とする
                     if (string.IsNullOrEmpty(conf.TargetCPU))
@@ -238,8 +240,7 @@ namespace ZenroTro.InsManager.GUI.UserControls
 
                 string destChklist = System.IO.Path.Combine(AppInformation.InstallTempDirectory, @"ALBERIO\chklist.txt");
 
-                Source.WebClient.DownloadFile(chkfile, destChklist);
-                return true;
+                return Source.WebClient.DownloadFile(chkfile, destChklist);
             }
             catch (Exception ex)
             {
@@ -290,7 +291,11 @@ namespace ZenroTro.InsManager.GUI.UserControls
                         // ends the loop.
                         existsAuthResponse = false;
 
-                        this.DownloadNegativeList();
+                        // A download that fails without an exception fails the test as well.
+                        if (!this.DownloadNegativeList())
+                        {
+                            throw new System.IO.IOException("Failed to download the check list.");
+                        }
 
                         Source.WebClient.SetProxyDefault();
                         AppInformation.UseProxy = true;
@@ -309,6 +314,7 @@ namespace ZenroTro.InsManager.GUI.UserControls
                 {
                     if (we.Response != null)
                     {
+                        we.Response.Close();
                         // A 407 is recognised from the status text in the exception message, and
                         // only when a response came back.
                         if (we.Message.Contains("407"))
@@ -317,6 +323,7 @@ namespace ZenroTro.InsManager.GUI.UserControls
                             // Cancelling ends the test without a retry and keeps Next disabled.
                             if (uad.ShowDialog() == DialogResult.Cancel)
                             {
+                                uad.Dispose();
                                 this.CanSeekNextFlag = false;
                                 MessageBox.Show(LangResourcesManager.GetString(() => ZenroTro.InsManager.Properties.Resources.Mes_NotConnectInternet),
                                     AppInformation.DialogTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -331,6 +338,7 @@ namespace ZenroTro.InsManager.GUI.UserControls
 
                                 AppInformation.ProxyUserName = uad.UserName;
                                 AppInformation.ProxyPassword = uad.Password;
+                                uad.Dispose();
 
                                 existsAuthResponse = true;
                             }
