@@ -68,7 +68,7 @@ for rel in paths:
     put_file(rel, setup)
 
 # Checklist: header and rows that match nothing on a plain Linux machine (no CPU/GPU/VRAM/RAM rows:
-# WMI is missing under Mono, so those would fail or stop the check).
+# WMI is missing under Mono, so those would fail).
 rows = [
     ["flag", "category", "product", "keyword", "lang:en"],
     ["1", "PROC", "BraviTro Frames", "Frames,FramesViewer", "BraviTro Frames is running. Close it before installing."],

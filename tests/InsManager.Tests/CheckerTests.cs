@@ -129,7 +129,9 @@ namespace ZenroTro.InsManager.Tests
         [InlineData("RAM", "1", true)] // the query fails under Mono (-1): every size fails
         [InlineData("VRAM", "1", true)]
         [InlineData("RAM", "lots", false)] // not a number: skipped
-        public void MemoryRowsFailWhenTheQueryFails(string category, string keyword, bool error)
+        [InlineData("CPU", "*", true)] // no names: a needed one is missing, and the later checks run
+        [InlineData("GPU", "*", true)]
+        public void HardwareRowsFailWhenTheQueryFails(string category, string keyword, bool error)
         {
             Assert.Equal(error, Check($"2\t{category}\tm\t{keyword}").Contains("m"));
         }

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading.Tasks;
 using Xunit;
 using ZenroTro.InsManager.inCAD.Components;
 using ZenroTro.InsManager.Offline;
@@ -106,6 +107,35 @@ namespace ZenroTro.InsManager.Tests
 
             Assert.True(ProxySettingWriter.WriteProxySetting());
             Assert.Equal(Original, File.ReadAllText(csv));
+        }
+    }
+
+    /// <summary>Downloader against the stand-in server that tests/run.sh serves; it ignores Range.</summary>
+    public class DownloaderTests : IDisposable
+    {
+        private const string Url = "http://localhost:8080/ALBERIO/chklist.txt";
+        private static string Served => Path.Combine(DialogHarness.ServerDir, "ALBERIO", "chklist.txt");
+        private readonly StartupScope scope = new StartupScope();
+
+        public void Dispose() => scope.Dispose();
+
+        [Fact]
+        public async Task DownloadWithoutHandlersEndsWithTheFile()
+        {
+            string path = Path.Combine(scope.Dir, "chklist.txt");
+
+            Assert.True(await new Downloader().DownloadFileAsync(Url, path));
+            Assert.Equal(File.ReadAllBytes(Served), File.ReadAllBytes(path));
+        }
+
+        [Fact]
+        public void PartFileIsReplacedWhenTheServerSendsTheWholeFile()
+        {
+            string path = Path.Combine(scope.Dir, "chklist.txt");
+            File.WriteAllText(path, "part");
+
+            Assert.True(new Downloader().DownloadFile(Url, path));
+            Assert.Equal(File.ReadAllBytes(Served), File.ReadAllBytes(path));
         }
     }
 }

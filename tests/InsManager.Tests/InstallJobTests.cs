@@ -69,6 +69,32 @@ namespace ZenroTro.InsManager.Tests
         }
 
         [Fact]
+        public void ComponentWithoutRegistryCheckIsPlannedAndAnAlEditionCheckFindsTheEdition()
+        {
+            H.Seed("old-alphacad", "1.1.0.0");
+            dialog = H.StartWith(() =>
+            {
+                var config = AppInformation.ApplicationConfig;
+                int i = config.ComponentList.FindIndex(c => c.Name == Runtime);
+                var runtime = config.ComponentList[i];
+                runtime.Reg = default(Config.RegKey);
+                config.ComponentList[i] = runtime;
+                var checks = config.InstallList.SelectMany(a => a.Exec).SelectMany(x => x.Editions).First(e => e.Name == Alpha).InstallCheck;
+                var anyValue = checks[0];
+                anyValue.Check = "AL";
+                checks[0] = anyValue;
+                config.RegKeyList();
+            });
+
+            dialog.RunSystemCheck();
+
+            Assert.Contains(Runtime, AppInformation.CompDict.Keys);
+            Assert.Equal(new[] { App, Beta }, AppInformation.InstallDict.Keys.ToArray());
+            Assert.Empty(AppInformation.UninstallProcessDict);
+            Assert.Contains("Check BraviTro Frames Frames for AlphaCAD --- Installed", H.ManagerLog());
+        }
+
+        [Fact]
         public void ChosenFolderReachesInstallDirAndTheReadyPageListsThePlan()
         {
             dialog = H.Start();
@@ -94,6 +120,15 @@ namespace ZenroTro.InsManager.Tests
             File.Delete(checklist); // read by the system check; the connection test fetches it again
             dialog.GoToProxyPage();
             Assert.False(dialog.NextEnabled);
+            // A file where its folder goes: the download fails without a network error.
+            string folder = Path.GetDirectoryName(checklist);
+            Directory.Delete(folder, true);
+            File.WriteAllText(folder, "");
+            dialog.SetChecked(dialog.Page(H.Proxy), "chk_setProxy", false);
+            dialog.ClickButton(dialog.Page(H.Proxy), "button1");
+            dialog.AnswerMessageBox(LangResourcesManager.GetString("Mes_NotConnectInternet"), DialogResult.OK);
+            Assert.False(dialog.NextEnabled);
+            File.Delete(folder);
 
             dialog.TestConnectionWithoutProxy();
 

@@ -214,23 +214,46 @@ namespace ZenroTro.InsManager.Tests
         [Fact]
         public void DownloadFailureEndsOnTheMessagePageNamingTheFile()
         {
-            string served = Path.Combine(H.ServerDir, "Components", "License", "setup.exe");
-            File.Move(served, served + ".away");
-            cleanup.Add(() => File.Move(served + ".away", served));
-            H.SeedCads();
-            dialog = H.Start();
-            dialog.RunSystemCheck();
-            dialog.ChooseFolder(installDir);
-            dialog.ConnectWithoutProxy();
-
-            dialog.ClickNext();
-            dialog.WaitForPage(H.Message);
+            MoveAway(Path.Combine("Components", "License", "setup.exe"));
+            InstallToTheMessagePage();
 
             Assert.Contains("404", dialog.FailureMessage);
             Assert.Contains(@"・Components\License\setup.exe", dialog.FailureMessage);
             Assert.Contains(@"・Components\License\setup.exe", dialog.MessagePageText);
             Assert.Equal(new[] { H.InstallDirectory, H.Download, H.Message }, dialog.PageRequests.ToArray()); // no installation page
             Assert.Equal(InstallState.None, AppInformation.InstallState); // the installation never started
+            // The heartbeat is stopped, so no later timeout replaces the message.
+            Assert.False(dialog.Read(() => ((System.Windows.Forms.Timer)H.GetField(dialog.Page(H.Download), "HeartBeat")).Enabled));
+        }
+
+        // 4a. A server that answers only after the heartbeat's limit (39 s): the message page, and the
+        // download is cancelled, not finished when the answer comes (50 s).
+        [Fact]
+        public void SlowDownloadIsCancelledWhenTheHeartbeatGivesUp()
+        {
+            string url = Properties.Settings.Default.DownLoadURL_GRM;
+            Properties.Settings.Default["DownLoadURL_GRM"] = SlowServer.Url;
+            cleanup.Add(() => Properties.Settings.Default["DownLoadURL_GRM"] = url);
+            var server = new SlowServer("Components/Runtime/setup.exe", TimeSpan.FromSeconds(50));
+            cleanup.Add(server.Dispose);
+
+            InstallToTheMessagePage();
+            dialog.WaitUntil(() => ReadLog(H.LogDir).Contains("Download time out : " + SlowServer.Url), TimeSpan.FromSeconds(40), "the download's end");
+
+            Assert.Contains("Download timed out.", ReadLog(H.LogDir));
+            Assert.Equal(1, server.Requests);
+            Assert.DoesNotContain(H.Installation, dialog.PageRequests);
+        }
+
+        // 4b. No hash list on the server: the content can't be chosen, so the download ends there.
+        [Fact]
+        public void MissingHashListEndsOnTheMessagePage()
+        {
+            MoveAway("hashValue.csv");
+            InstallToTheMessagePage();
+
+            Assert.Contains("hashValue.csv", dialog.FailureMessage);
+            Assert.Equal(new[] { H.InstallDirectory, H.Download, H.Message }, dialog.PageRequests.ToArray());
         }
 
         // 5. An installer exits non-zero: Failed, rollback through the config's uninstallers, the
@@ -238,19 +261,9 @@ namespace ZenroTro.InsManager.Tests
         [Fact]
         public void InstallationFailureRollsBackAndShowsTheCommandLine()
         {
-            H.SeedCads();
-            dialog = H.Start();
-            dialog.RunSystemCheck();
-            AppInformation.InstallDict[Beta].Arguments += " /exitcode=3"; // the last installer
-            dialog.ChooseFolder(installDir);
-            dialog.ConnectWithoutProxy();
-            var stateAtEnd = InstallState.None;
-            dialog.OnPageHidden(H.Installation, () => stateAtEnd = AppInformation.InstallState);
+            // The last installer fails.
+            Assert.Equal(InstallState.Failed, InstallToTheMessagePage(() => AppInformation.InstallDict[Beta].Arguments += " /exitcode=3"));
 
-            dialog.ClickNext();
-            dialog.WaitForPage(H.Message, TimeSpan.FromMinutes(5));
-
-            Assert.Equal(InstallState.Failed, stateAtEnd);
             string message = dialog.FailureMessage;
             Assert.StartsWith(Beta + "\n", message.Replace("\r", ""));
             Assert.Matches(@"command line : \S*Frames.BetaCAD.setup\.exe .*REGKEY=.*BetaCAD.* /exitcode=3", message);
@@ -268,6 +281,17 @@ namespace ZenroTro.InsManager.Tests
                 File.ReadAllText(Path.Combine(installDir, "InstallLog", "Frames_AlphaCAD_setup.log")));
             H.ClearRegistryCache();
             Assert.Null(Registry.GetValue(EditionKey + "AlphaCAD", "Version", null));
+        }
+
+        // 5b. A content zip that does not unzip: Failed, the rollback runs, the message page says so.
+        [Fact]
+        public void ContentThatDoesNotUnzipRollsBack()
+        {
+            File.WriteAllText(MoveAway(Path.Combine("Contents", "Frames", "Res", "COMMON", "frames_common.zip")), "not a zip");
+
+            Assert.Equal(InstallState.Failed, InstallToTheMessagePage());
+            Assert.StartsWith("Failed to copy the content file.", dialog.FailureMessage);
+            Assert.Contains("Start rollback.", InstallLog);
         }
 
         // 6. Cancel during a long step: Yes to Cnf_CancelInstall, the step ends, the rollback runs,
@@ -373,6 +397,31 @@ namespace ZenroTro.InsManager.Tests
         // --- helpers
 
         /// <summary>Replaces the temp folder's checklist: UTF-16LE with BOM, tabs, an image column.</summary>
+        /// <summary>Moves the server's file away for the test (put back after it); gives its path.</summary>
+        string MoveAway(string relPath)
+        {
+            string served = Path.Combine(H.ServerDir, relPath);
+            File.Move(served, served + ".away");
+            cleanup.Add(() => { File.Delete(served); File.Move(served + ".away", served); });
+            return served;
+        }
+
+        /// <summary>The install from the system check to the message page; the state as the installation page left.</summary>
+        InstallState InstallToTheMessagePage(Action afterSystemCheck = null)
+        {
+            H.SeedCads();
+            dialog = H.Start();
+            dialog.RunSystemCheck();
+            afterSystemCheck?.Invoke();
+            dialog.ChooseFolder(installDir);
+            dialog.ConnectWithoutProxy();
+            var stateAtEnd = InstallState.None;
+            dialog.OnPageHidden(H.Installation, () => stateAtEnd = AppInformation.InstallState);
+            dialog.ClickNext();
+            dialog.WaitForPage(H.Message, TimeSpan.FromMinutes(5));
+            return stateAtEnd;
+        }
+
         static void WriteChecklist(params string[][] rows)
         {
             var lines = new[] { new[] { "flag", "category", "product", "keyword", "image", "lang:en" } }.Concat(rows);

@@ -47,10 +47,12 @@ namespace ZenroTro.InsManager.Tests
             ApplicationInstallSettings.WriteApplicationInfomation(new ApplicationInstallSettings.ApplicationInfomation("en", "GRM", "/opt/f"));
             ApplicationInstallSettings.WriteApplicationPath(ApplicationName.Frames, @"/opt/f\Frames\Frames.exe");
             ApplicationInstallSettings.WriteApplicationPath(ApplicationName.FramesViewer, @"/opt/f\Frames\FramesViewer.exe");
+            ApplicationInstallSettings.WriteApplicationProperties(Enumerable.Range(0, 40).ToDictionary(i => "Key" + i, i => new string('v', 20)));
+            Assert.True(new FileInfo(Path.Combine(Folder, "AppProp.msmrd")).Length > 1024);
 
             var paths = ApplicationInstallSettings.GetApplicationPaths();
 
-            Assert.Equal(2, paths.Count); // AppInfo.msmrd beside them is skipped
+            Assert.Equal(2, paths.Count); // AppInfo.msmrd and AppProp.msmrd beside them are skipped
             Assert.Equal(@"/opt/f\Frames\Frames.exe", paths[ApplicationName.Frames]);
             Assert.Equal(@"/opt/f\Frames\FramesViewer.exe", paths[ApplicationName.FramesViewer]);
         }

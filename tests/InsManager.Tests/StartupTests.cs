@@ -177,6 +177,11 @@ namespace ZenroTro.InsManager.Tests
             LogWriter.WriteLine("not written");
 
             Assert.Equal(new[] { blocker }, Directory.GetFileSystemEntries(scope.Dir));
+            // The install's end moves the logs into the install folder: there are none to move.
+            AppInformation.ApplicationConfig = Config.Deserialize();
+            Environment.SetEnvironmentVariable("INSTALLDIR", Path.Combine(scope.Dir, "inst"));
+            LogWriter.MoveLogFolder();
+            Assert.True(Directory.Exists(Path.Combine(scope.Dir, "inst", "InstallLog")));
         }
 
         [Fact]
