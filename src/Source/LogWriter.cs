@@ -201,11 +201,11 @@ namespace ZenroTro.InsManager.Source
 
                 if (m_LeftPosition == 0)
                 {
-                    writedata = DateTime.Now.ToString() + " : "  + (param.Length == 0 ? message : string.Format(message, param));
+                    writedata = DateTime.Now.ToString() + " : "  + message.FormatString(param);
                 }
                 else
                 {
-                    writedata = (param.Length == 0 ? message : string.Format(message, param)) ;
+                    writedata = message.FormatString(param);
                 }
 
                 writedata = writedata.ExpandEnviromentVariables();
@@ -261,11 +261,11 @@ namespace ZenroTro.InsManager.Source
                 if (m_LeftPosition == 0)
                 {
                     writedata = DateTime.Now.ToString() + " : [" + Enum.GetName(typeof(LogType), type) + "] " +
-                                (param.Length == 0 ? message : string.Format(message, param));
+                                message.FormatString(param);
                 }
                 else
                 {
-                    writedata = (param.Length == 0 ? message : string.Format(message, param));
+                    writedata = message.FormatString(param);
                 }
 
                 writedata = writedata.ExpandEnviromentVariables();
@@ -382,9 +382,13 @@ namespace ZenroTro.InsManager.Source
         {
             return (!string.IsNullOrEmpty(LogOutputPath) && !string.IsNullOrEmpty(LogFileName));
         }
+        /// <summary>
+        /// Text without arguments is returned as it is, so braces in it (an exception's text) are
+        /// not read as format items.
+        /// </summary>
         public static string FormatString(this string text, params object[] param)
         {
-            return string.Format(text, param);
+            return param.Length == 0 ? text : string.Format(text, param);
         }
     }
 }
