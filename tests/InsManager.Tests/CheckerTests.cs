@@ -11,13 +11,8 @@ using ZenroTro.InsManager.Source.iCAD;
 
 namespace ZenroTro.InsManager.Tests
 {
-    /// <summary>
-    /// Checker.CheckAll on a checklist in the temp folder, against a "sleep" process this test
-    /// starts and keys it writes to Mono's registry.
-    /// </summary>
     public class CheckerTests : IDisposable, IClassFixture<CheckerTests.SleepProcess>
     {
-        /// <summary>A "sleep" process for the PROC rows, once its name shows in the process list.</summary>
         public sealed class SleepProcess : IDisposable
         {
             private readonly Process process = Process.Start(new ProcessStartInfo("sleep", "300") { UseShellExecute = false });
@@ -46,7 +41,7 @@ namespace ZenroTro.InsManager.Tests
             scope.Dispose();
         }
 
-        /// <summary>Writes the checklist rows (flag, category, product, keyword; tab separated), runs CheckAll and gives the products in error.</summary>
+        // Gives the products in error.
         private string[] Check(params string[] rows)
         {
             // REG runs last, so this row is an error whenever CheckAll ran to the end. Under Mono a

@@ -30,9 +30,7 @@ namespace ZenroTro.InsManager.Tests
         }
     }
 
-    /// <summary>
-    /// Only refusals: no valid count file and no key for one are made here.
-    /// </summary>
+    // Only refusals: no valid count file and no key for one are made here.
     public class InstallCountInfoTests : IDisposable
     {
         private static readonly byte[] Key = new byte[16], IV = new byte[16];
@@ -110,7 +108,7 @@ namespace ZenroTro.InsManager.Tests
         }
     }
 
-    /// <summary>Downloader against the stand-in server that tests/run.sh serves; it ignores Range.</summary>
+    // The stand-in server ignores Range.
     public class DownloaderTests : IDisposable
     {
         private const string Url = "http://localhost:8080/ALBERIO/chklist.txt";

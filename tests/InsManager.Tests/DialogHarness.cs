@@ -14,33 +14,23 @@ using ZenroTro.InsManager.Source;
 
 namespace ZenroTro.InsManager.Tests
 {
-    /// <summary>
-    /// Drives InstallCommonDialog as a user does: starts it as examples/StartWithTempFolder does (Open,
-    /// then Application.Run on an STA thread), answers message boxes by their text, clicks and types
-    /// into the dialog, its pages and forms, waits for pages. Also sets up the machine as
-    /// examples/run.sh does (scratch registry, CADs, package files). Page numbers: the constants.
-    /// </summary>
+    // Drives InstallCommonDialog as a user does, started as examples/StartWithTempFolder starts it;
+    // sets up the machine as examples/run.sh does.
     internal sealed class DialogHarness : IDisposable
     {
         public const int GatheringInformation = 0, GatheringWarningWeb = 1, InstallDirectory = 2, InstallReady = 3,
             Proxy = 4, Download = 5, Installation = 6, Finish = 7, Message = 8;
         public static readonly TimeSpan DefaultTimeout = TimeSpan.FromSeconds(120);
 
-        /// <summary>The stand-in server's folder (tests/run.sh lays it out and serves it).</summary>
         public static string ServerDir => Environment.GetEnvironmentVariable("INSMANAGER_SERVER")
             ?? throw new InvalidOperationException("INSMANAGER_SERVER is not set: run the tests with tests/run.sh");
-        /// <summary>The install temp folder; its first 3 characters ("/d/") are the components' working folder.</summary>
+        // Its first 3 characters ("/d/") are the components' working folder.
         public static string TempDir => Environment.GetEnvironmentVariable("INSMANAGER_TEMP") ?? "/d/MSMRDINSTALLTEMP";
         public static string RegistryDir => Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH");
-        /// <summary>The folder of InsManager.exe, a run's current directory (ALBERIO\Uninstall, regcode).</summary>
         public static string ProgramDir => Path.GetDirectoryName(typeof(Config).Assembly.Location);
-        /// <summary>Beside %TEMP% of tests/run.sh: for install folders and the BetaCAD folder.</summary>
         public static string ScratchDir => Path.Combine(Path.GetDirectoryName(Path.GetFullPath(Environment.GetEnvironmentVariable("TEMP") ?? Path.GetTempPath())), "jobs");
-        /// <summary>%TEMP%\BraviTro Frames\InsManager: the manager's and setups' logs.</summary>
         public static string LogDir => Path.Combine(Environment.GetEnvironmentVariable("TEMP") ?? "", "BraviTro Frames", "InsManager");
-        /// <summary>CommonApplicationData\BraviTro Frames (/usr/share under Mono): AppProp, AppInfo, links.</summary>
         public static string CommonDataDir => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "BraviTro Frames");
-        /// <summary>The checkout (tests/InsManager.Tests/bin/Debug/net48 is the program folder).</summary>
         public static string RepoDir => Path.GetFullPath(Path.Combine(ProgramDir, "../../../../.."));
 
         static readonly System.Net.IWebProxy OriginalProxy = System.Net.WebRequest.DefaultWebProxy;
@@ -53,12 +43,8 @@ namespace ZenroTro.InsManager.Tests
         readonly List<KeyValuePair<string, DialogResult>> standing = new List<KeyValuePair<string, DialogResult>>();
 
         public InstallCommonDialog Dialog { get; private set; }
-        /// <summary>Texts of the boxes answered, in order.</summary>
         public List<string> MessageBoxes { get; } = new List<string>();
 
-        // --- machine and process state
-
-        /// <summary>Nothing installed: empty registry, no temp, log, scratch, CommonDataDir, regcode; ResetProcess.</summary>
         public static void ResetMachine()
         {
             foreach (string dir in new[] { RegistryDir, TempDir, LogDir, CommonDataDir, ScratchDir })
@@ -67,11 +53,10 @@ namespace ZenroTro.InsManager.Tests
             ResetProcess();
         }
 
-        /// <summary>As a new process: the program's statics, the variables it sets, default proxy, registry cache.</summary>
+        // As a new process: statics, environment, default proxy, registry cache.
         public static void ResetProcess()
         {
-            // Fields without an initializer (InstallFailedMessage, Proxy*, InstallState...) keep their
-            // value through the type initializer: cleared first.
+            // Fields without an initializer keep their value through the type initializer: cleared first.
             foreach (var f in typeof(AppInformation).GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).Where(f => !f.IsLiteral && !f.IsInitOnly))
                 f.SetValue(null, f.FieldType.IsValueType ? Activator.CreateInstance(f.FieldType) : null);
             typeof(AppInformation).TypeInitializer.Invoke(null, null);
@@ -87,11 +72,8 @@ namespace ZenroTro.InsManager.Tests
             ClearRegistryCache();
         }
 
-        /// <summary>
-        /// Test code only: Mono's file registry keeps every key it opened, with its values, for the
-        /// process's life, so what the setup stand-ins (other processes) write there later, or an
-        /// emptied registry folder, is not seen. Emptying its KeyHandler tables makes reads fresh.
-        /// </summary>
+        // Mono's file registry caches every key it opened for the process's life, so what other
+        // processes write later is not seen: emptying its KeyHandler tables makes reads fresh.
         public static void ClearRegistryCache()
         {
             var handler = typeof(Microsoft.Win32.Registry).Assembly.GetType("Microsoft.Win32.KeyHandler");
@@ -101,10 +83,7 @@ namespace ZenroTro.InsManager.Tests
                     ((Hashtable)handler.GetField(name, BindingFlags.Static | BindingFlags.NonPublic).GetValue(null)).Clear();
         }
 
-        /// <summary>
-        /// stubs/seed.sh into the scratch registry: Seed("alphacad2023"), Seed("old-betacad", "1.0"),
-        /// Seed("value", key, name, value); Seed("betacad" [, version]) makes its folder, sets ICADDIR.
-        /// </summary>
+        // stubs/seed.sh into the scratch registry; "betacad" also sets ICADDIR.
         public static void Seed(params string[] args)
         {
             bool beta = args[0] == "betacad";
@@ -114,10 +93,8 @@ namespace ZenroTro.InsManager.Tests
                 Environment.SetEnvironmentVariable("ICADDIR", output.Trim().Split('\'')[1]);
         }
 
-        /// <summary>Both CADs of the config: AlphaCAD 2023 and 2024 in the registry, BetaCAD by ICADDIR.</summary>
         public static void SeedCads() { Seed("alphacad"); Seed("betacad"); }
 
-        /// <summary>Runs a program (arguments quoted for Mono's splitting), returns its output.</summary>
         public static string Run(string file, IEnumerable<string> args)
         {
             var psi = new ProcessStartInfo(file, string.Join(" ", args.Select(a => "'" + a.Replace("'", "'\\''") + "'")))
@@ -130,7 +107,6 @@ namespace ZenroTro.InsManager.Tests
             }
         }
 
-        /// <summary>As examples/run.sh: the server's ALBERIO\Uninstall beside the program, chklist.txt in the temp folder.</summary>
         public static void PreparePackage()
         {
             CopyTree(Path.Combine(ServerDir, "ALBERIO", "Uninstall"), Path.Combine(ProgramDir, "ALBERIO", "Uninstall"));
@@ -145,15 +121,9 @@ namespace ZenroTro.InsManager.Tests
             foreach (string d in Directory.GetDirectories(from)) CopyTree(d, Path.Combine(to, Path.GetFileName(d)));
         }
 
-        // --- starting and stopping
-
-        /// <summary>PreparePackage, then StartWithTempFolder.Open and Application.Run on an STA thread. Args: InsManager's switches.</summary>
         public static DialogHarness Start(params string[] args) => StartWith(null, args);
 
-        /// <summary>
-        /// As Start; beforeRun runs on the dialog's thread after PreparePackage and Open (the config is
-        /// read) and before Application.Run starts the system check.
-        /// </summary>
+        // beforeRun runs on the dialog's thread after Open (the config is read), before Application.Run.
         public static DialogHarness StartWith(Action beforeRun, params string[] args)
         {
             PreparePackage();
@@ -183,11 +153,8 @@ namespace ZenroTro.InsManager.Tests
             return h;
         }
 
-        /// <summary>
-        /// Test code only: Mono's WindowsFormsSynchronizationContext posts all callbacks (BackgroundWorker
-        /// completions, await continuations) through one static control made on the process's first UI
-        /// thread; once that thread has ended they never run. Each dialog thread binds its own.
-        /// </summary>
+        // Mono's WindowsFormsSynchronizationContext posts through one static control made on the
+        // process's first UI thread, so callbacks stop once it ends: each dialog thread binds its own.
         static void BindSynchronizationContext()
         {
             var field = typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.Static | BindingFlags.NonPublic);
@@ -200,16 +167,15 @@ namespace ZenroTro.InsManager.Tests
 
         public bool IsRunning => uiThread != null && uiThread.IsAlive;
 
-        /// <summary>The pages the pages asked for (TabChangeRequest: own index + step), in order; not Next clicks.</summary>
+        // The pages the pages asked for (own index + step), in order; not Next clicks.
         public List<int> PageRequests { get; } = new List<int>();
-        /// <summary>Whether the dialog's Shown event came (it was put on the screen).</summary>
         public bool WasShown { get; private set; }
 
         void Record()
         {
             Dialog.Shown += (s, e) => WasShown = true;
             var pages = (BaseUserControl[])GetField(Dialog, "pages");
-            // Put before the dialog's handler, which may show a page that asks for the next one.
+            // Before the dialog's handler, which may show a page that asks for the next one.
             var field = typeof(BaseUserControl).GetField("TabPageChangeRequest", BindingFlags.Instance | BindingFlags.NonPublic);
             foreach (var page in pages)
             {
@@ -218,24 +184,18 @@ namespace ZenroTro.InsManager.Tests
             }
         }
 
-        /// <summary>Waits for the dialog to close by itself (its thread ends), answering boxes Answer rules cover.</summary>
         public void WaitForExit(TimeSpan timeout)
         {
             var watch = Stopwatch.StartNew();
             while (IsRunning)
             {
                 if (uiError != null) throw new InvalidOperationException("Error in the UI thread while waiting for the dialog to close", uiError);
-                foreach (var box in OpenBoxes())
-                {
-                    var rule = standing.FirstOrDefault(r => BoxText(box).Contains(r.Key));
-                    if (rule.Key != null) Click(box, rule.Value);
-                }
+                AnswerStanding();
                 if (watch.Elapsed > timeout) throw new TimeoutException("The dialog did not close by itself" + Describe());
                 Thread.Sleep(100);
             }
         }
 
-        /// <summary>Answers open boxes with OK, closes the dialog on any page, waits for its thread.</summary>
         public void Dispose()
         {
             if (!IsRunning) return;
@@ -250,12 +210,10 @@ namespace ZenroTro.InsManager.Tests
                 throw new TimeoutException("The dialog did not close");
         }
 
-        // --- pages
-
         public int CurrentIndex => (int)GetField(Dialog, "currentIndex");
         public BaseUserControl Page(int index) => ((BaseUserControl[])GetField(Dialog, "pages"))[index];
 
-        /// <summary>Waits for the page (see WaitUntil); fails at once on the message page, with its message.</summary>
+        // Fails at once on the message page.
         public void WaitForPage(int index, TimeSpan? timeout = null)
         {
             WaitUntil(() =>
@@ -267,18 +225,12 @@ namespace ZenroTro.InsManager.Tests
             }, timeout ?? DefaultTimeout, "page " + index);
         }
 
-        /// <summary>AppInformation.InstallFailedMessage.</summary>
         public string FailureMessage => AppInformation.InstallFailedMessage;
 
-        /// <summary>Text shown on the message page.</summary>
         public string MessagePageText => Read(() => FindControl(Page(Message), "textBox1").Text);
 
-        // --- message boxes
-
-        /// <summary>Answers, from now on, every message box whose text contains the part.</summary>
         public void Answer(string textPart, DialogResult result) => standing.Add(new KeyValuePair<string, DialogResult>(textPart, result));
 
-        /// <summary>Waits for a message box whose text contains the part, answers it, returns its whole text.</summary>
         public string AnswerMessageBox(string textPart, DialogResult result, TimeSpan? timeout = null)
         {
             string text = null;
@@ -293,10 +245,8 @@ namespace ZenroTro.InsManager.Tests
             return text;
         }
 
-        /// <summary>Message boxes now open (Mono's internal MessageBoxForm), not yet answered.</summary>
         public List<Form> OpenBoxes() => OpenForms("MessageBoxForm").Where(f => !answered.Contains(f)).ToList();
 
-        /// <summary>Open forms of the type name (Application.OpenForms is changed by other threads: retried).</summary>
         public static List<Form> OpenForms(string typeName)
         {
             for (int i = 0; ; i++)
@@ -317,17 +267,11 @@ namespace ZenroTro.InsManager.Tests
             box.BeginInvoke(new Action(() => { if (button != null) button.PerformClick(); else box.DialogResult = result; }));
         }
 
-
-        // --- clicking and typing
-
         public void ClickNext() => ClickButton(Dialog, "buttonNext");
         public void ClickCancel() => ClickButton(Dialog, "buttonCancel");
         public bool NextEnabled => Read(() => ((Button)GetField(Dialog, "buttonNext")).Enabled);
 
-        /// <summary>
-        /// Clicks a button of the dialog, a page or a form, by field or control name, once enabled.
-        /// Posted, not waited for, so that a message box it opens can be answered.
-        /// </summary>
+        // Posted, not waited for, so that a message box it opens can be answered.
         public void ClickButton(Control owner, string name)
         {
             var button = (Button)FindControl(owner, name);
@@ -335,12 +279,10 @@ namespace ZenroTro.InsManager.Tests
             button.BeginInvoke(new Action(button.PerformClick));
         }
 
-        /// <summary>Types into a text box (or sets any control's Text) of a page or form.</summary>
         public void Type(Control owner, string name, string text) => owner.Invoke(new Action(() => FindControl(owner, name).Text = text));
 
         public void SetChecked(Control owner, string name, bool value) => owner.Invoke(new Action(() => ((CheckBox)FindControl(owner, name)).Checked = value));
 
-        /// <summary>Waits for an open form of the type name (e.g. "UserAuthDialog") and returns it.</summary>
         public Form WaitForForm(string typeName, TimeSpan? timeout = null)
         {
             Form form = null;
@@ -348,17 +290,15 @@ namespace ZenroTro.InsManager.Tests
             return form;
         }
 
-        /// <summary>A field of the control (designer fields such as textBox1), else a child control of that name.</summary>
         public static Control FindControl(Control owner, string name)
         {
             if (GetField(owner, name) is Control c) return c;
             return owner.Controls.Find(name, true).FirstOrDefault() ?? throw new ArgumentException("No control " + name + " in " + owner.Name);
         }
 
-        /// <summary>Reads on the UI thread.</summary>
         public T Read<T>(Func<T> read) => Dialog.InvokeRequired ? (T)Dialog.Invoke(read) : read();
 
-        /// <summary>Runs the action on the UI thread as the page leaves the screen (before the next page starts).</summary>
+        // Runs the action on the UI thread as the page leaves the screen.
         public void OnPageHidden(int index, Action action)
         {
             var page = Page(index);
@@ -366,20 +306,16 @@ namespace ZenroTro.InsManager.Tests
             page.VisibleChanged += (s, e) => { if (!page.Visible && !done) { done = true; action(); } };
         }
 
-        // --- the normal install, step by step
-
-        /// <summary>The system check with the WMI question answered Yes, up to the install folder page.</summary>
         public void RunSystemCheck()
         {
             AnswerMessageBox(LangResourcesManager.GetString("Err_WMIError"), DialogResult.Yes);
             WaitForPage(InstallDirectory);
         }
 
-        /// <summary>Types the folder on the install folder page and goes on to the ready page.</summary>
         public void ChooseFolder(string folder)
         {
             WaitForPage(InstallDirectory);
-            // currentIndex is set before the page's PageShown fills the box (empty until then).
+            // currentIndex is set before PageShown fills the box.
             var box = FindControl(Page(InstallDirectory), "textBox1");
             WaitUntil(() => Read(() => box.Text) != "", TimeSpan.FromSeconds(30), "the install folder page's PageShown");
             Type(Page(InstallDirectory), "textBox1", folder);
@@ -387,7 +323,6 @@ namespace ZenroTro.InsManager.Tests
             WaitForPage(InstallReady);
         }
 
-        /// <summary>From the ready page to the proxy page.</summary>
         public void GoToProxyPage()
         {
             WaitForPage(InstallReady);
@@ -395,14 +330,12 @@ namespace ZenroTro.InsManager.Tests
             WaitForPage(Proxy);
         }
 
-        /// <summary>From the ready page: the connection test without a proxy, up to Next enabled.</summary>
         public void ConnectWithoutProxy()
         {
             GoToProxyPage();
             TestConnectionWithoutProxy();
         }
 
-        /// <summary>On the proxy page: proxy unchecked, connection test, its success answered, Next enabled.</summary>
         public void TestConnectionWithoutProxy()
         {
             SetChecked(Page(Proxy), "chk_setProxy", false);
@@ -411,14 +344,12 @@ namespace ZenroTro.InsManager.Tests
             WaitUntil(() => NextEnabled, TimeSpan.FromSeconds(30), "Next after the connection test");
         }
 
-        /// <summary>Download and installation after the connection test, up to the finish page.</summary>
         public void DownloadAndInstall()
         {
             ClickNext();
             WaitForPage(Finish, TimeSpan.FromMinutes(5));
         }
 
-        /// <summary>The whole normal install into the folder, from the system check to the finish page.</summary>
         public void RunNormalInstall(string folder)
         {
             RunSystemCheck();
@@ -427,12 +358,7 @@ namespace ZenroTro.InsManager.Tests
             DownloadAndInstall();
         }
 
-        // --- helpers
-
-        /// <summary>
-        /// Polls until the condition holds, answering boxes that Answer rules cover; fails with what the
-        /// run showed on a timeout, a UI thread error, the dialog's end or (unless allowBoxes) another box.
-        /// </summary>
+        // Polls, answering boxes Answer covers; fails on a timeout, a UI error, the dialog's end or another box.
         public void WaitUntil(Func<bool> condition, TimeSpan timeout, string what, bool allowBoxes = false)
         {
             var watch = Stopwatch.StartNew();
@@ -440,11 +366,7 @@ namespace ZenroTro.InsManager.Tests
             while (true)
             {
                 if (uiError != null) throw new InvalidOperationException("Error in the UI thread while waiting for " + what, uiError);
-                foreach (var box in OpenBoxes())
-                {
-                    var rule = standing.FirstOrDefault(r => BoxText(box).Contains(r.Key));
-                    if (rule.Key != null) Click(box, rule.Value);
-                }
+                AnswerStanding();
                 if (Dialog != null && Dialog.IsHandleCreated && condition()) return;
                 if (!IsRunning && uiThread != null) throw new InvalidOperationException("The dialog closed while waiting for " + what + Describe());
                 if (!allowBoxes && OpenBoxes().Any())
@@ -458,6 +380,15 @@ namespace ZenroTro.InsManager.Tests
             }
         }
 
+        void AnswerStanding()
+        {
+            foreach (var box in OpenBoxes())
+            {
+                var rule = standing.FirstOrDefault(r => BoxText(box).Contains(r.Key));
+                if (rule.Key != null) Click(box, rule.Value);
+            }
+        }
+
         string Describe()
         {
             string boxes = string.Join(" | ", OpenBoxes().Select(BoxText));
@@ -468,8 +399,13 @@ namespace ZenroTro.InsManager.Tests
         public static object GetField(object target, string name) =>
             target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)?.GetValue(target);
 
+        public static int CountOf(string text, string part)
+        {
+            int count = 0;
+            for (int i = text.IndexOf(part); i >= 0; i = text.IndexOf(part, i + 1)) count++;
+            return count;
+        }
 
-        /// <summary>The manager's log, InsManager_*.log, in the log folder or in the given one (InstallLog).</summary>
         public static string ManagerLog(string folder = null) =>
             string.Join("\n", Directory.GetFiles(folder ?? LogDir, "InsManager_*.log").Select(File.ReadAllText));
     }

@@ -18,10 +18,7 @@ namespace ZenroTro.InsManager.Tests
 
         public void Dispose() => scope.Dispose();
 
-        /// <summary>
-        /// Shows the form modally and runs <paramref name="act"/> from a timer on its UI thread once
-        /// it is shown (not through Invoke, whose execution context would undo a culture change).
-        /// </summary>
+        // From a timer, not through Invoke, whose execution context would undo a culture change.
         private static DialogResult ShowAndDo(Form form, Action act)
         {
             int ticks = 0;
@@ -37,12 +34,7 @@ namespace ZenroTro.InsManager.Tests
             }
         }
 
-        /// <summary>
-        /// Open makes the dialog visible, so its Load has started the system check, which under Mono
-        /// stops at the Err_WMIError question. Answer it (not Yes: the check gives up) and wait for
-        /// that. (Not IsBusy: Mono posts RunWorkerCompleted to the thread that made the first
-        /// WindowsFormsSynchronizationContext of the process, which may be gone.)
-        /// </summary>
+        // Under Mono the system check stops at the Err_WMIError question: not Yes, so it gives up.
         private static void StopSystemCheck(BaseUserControl gathering)
         {
             for (int i = 0; i < 500 && !StartupScope.Field<bool>(gathering, "m_cannotInstall"); i++)

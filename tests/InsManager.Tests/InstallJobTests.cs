@@ -13,10 +13,7 @@ using H = ZenroTro.InsManager.Tests.DialogHarness;
 
 namespace ZenroTro.InsManager.Tests
 {
-    /// <summary>
-    /// The jobs of the normal install (issue 3), each run through InstallCommonDialog as
-    /// examples/StartWithTempFolder starts it, against the stand-ins that tests/run.sh serves.
-    /// </summary>
+    // The jobs of the normal install, through InstallCommonDialog against tests/run.sh's stand-ins.
     public class InstallJobTests : IDisposable
     {
         const string Runtime = "ZenroTro Runtime", License = "ZenroTro License Service",
@@ -151,7 +148,7 @@ namespace ZenroTro.InsManager.Tests
             dialog.RunSystemCheck();
             dialog.ChooseFolder(installDir);
             dialog.ConnectWithoutProxy();
-            // The installation empties the temp folder as it ends: look at it as the download page leaves.
+            // The installation empties the temp folder as it ends.
             Dictionary<string, string> fetched = null;
             DateTime keptStamp = default;
             string log = null;
@@ -174,7 +171,7 @@ namespace ZenroTro.InsManager.Tests
             {
                 Assert.Equal(file[1], fetched[file[0]]);
                 Assert.Equal(file[0] == @"Components\Runtime\setup.exe" ? 0 : 1,
-                    CountOf(log, "Download start : http://localhost:8080/" + file[0].Replace('\\', '/') + "\n"));
+                    H.CountOf(log, "Download start : http://localhost:8080/" + file[0].Replace('\\', '/') + "\n"));
             }
             Assert.Equal(stamp, keptStamp);
         }
@@ -183,8 +180,7 @@ namespace ZenroTro.InsManager.Tests
         public void InstallationRunsTheStandInsAndLeavesTheProductInTheFolder()
         {
             File.WriteAllText(Path.Combine(H.ProgramDir, "ALBERIO", "regcode.alberio"), CustomerIDRegister.CreateRegistryCode("CUST-0042") + "\r\n");
-            // Under Mono the ACL call after creating this folder throws, so AppInfo is written only
-            // when the folder is there before the installation.
+            // Under Mono the ACL call after creating this folder throws: made first.
             Directory.CreateDirectory(H.CommonDataDir);
             dialog = H.Start();
 
@@ -273,13 +269,6 @@ namespace ZenroTro.InsManager.Tests
             using (var sha = SHA256.Create())
             using (var stream = File.OpenRead(path))
                 return string.Concat(sha.ComputeHash(stream).Select(b => b.ToString("x2")));
-        }
-
-        static int CountOf(string text, string part)
-        {
-            int count = 0;
-            for (int i = text.IndexOf(part); i >= 0; i = text.IndexOf(part, i + 1)) count++;
-            return count;
         }
     }
 }

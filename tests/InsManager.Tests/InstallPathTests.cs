@@ -17,10 +17,7 @@ using H = ZenroTro.InsManager.Tests.DialogHarness;
 
 namespace ZenroTro.InsManager.Tests
 {
-    /// <summary>
-    /// The other ways an install goes (issue 4), each run once through InstallCommonDialog as
-    /// examples/StartWithTempFolder starts it, against the stand-ins that tests/run.sh serves.
-    /// </summary>
+    // The other ways an install goes, through InstallCommonDialog against tests/run.sh's stand-ins.
     public class InstallPathTests : IDisposable
     {
         const string Runtime = "ZenroTro Runtime", License = "ZenroTro License Service",
@@ -44,8 +41,7 @@ namespace ZenroTro.InsManager.Tests
             finally { cleanup.ForEach(a => a()); }
         }
 
-        // 1. A matching checklist row: flag None -> the warning page with its HTML and image, Next
-        // -> the install folder page; flag Alert -> its message box, then the message page.
+        // A matching checklist row: None -> the warning page; Alert -> its box, then the message page.
         [Fact]
         public void CheckResultsShowTheWarningPageOrEndOnAnAlert()
         {
@@ -93,8 +89,6 @@ namespace ZenroTro.InsManager.Tests
             Assert.DoesNotContain("<h4>", File.ReadAllText(Assert.Single(Directory.GetFiles(chklist, "*.html"))));
         }
 
-        // 2. An edition whose CAD is missing is left out with Mes_NotCADInstalled; with no CAD at all
-        // nothing is left and the run ends on the message page.
         [Fact]
         public void MissingCadLeavesItsEditionOutOrEndsWithNothingToInstall()
         {
@@ -131,22 +125,17 @@ namespace ZenroTro.InsManager.Tests
             Assert.Equal(3, dialog.MessageBoxes.Count); // no Err_AllInstalled
         }
 
-        // 3. The connection test through tinyproxy with BasicAuth: no port -> Err_Empty_PortNumber and
-        // no request; 407 -> UserAuthDialog, Cancel -> Mes_NotConnectInternet; credentials -> success,
-        // the install downloads through the proxy and writes it into ModelNumberConfig.csv.
         [Fact]
         public void ConnectionTestThroughAProxyAsksForCredentialsAndTheyReachTheProduct()
         {
             var settings = Properties.Settings.Default;
             object url = settings["DownLoadURL_GRM"];
             cleanup.Add(() => settings["DownLoadURL_GRM"] = url);
-            // A loopback URL would bypass the proxy: the host name, as the system resolver (tinyproxy's)
-            // gives it; Mono's Dns gives the interface address for it instead.
+            // A loopback URL would bypass the proxy: the host name, as tinyproxy's resolver gives it.
             string host = Dns.GetHostName(), target = "http://" + host + ":8080/";
             string address = H.Run("getent", new[] { "ahostsv4", host }).Split(' ')[0];
             if (!IPAddress.IsLoopback(IPAddress.Parse(address)))
             {
-                // Not the address the server listens on (127.0.0.1): serve the package on it too.
                 var server = StartProcess("python3", "-m http.server 8081 --bind " + address, H.ServerDir);
                 cleanup.Add(() => Stop(server));
                 target = "http://" + host + ":8081/";
@@ -210,7 +199,6 @@ namespace ZenroTro.InsManager.Tests
             Assert.Equal(new[] { "Key,Value", "ModelNumber,BTF-120" }, config.GetRange(5, 2));
         }
 
-        // 4. A file the server doesn't have: 404 -> the message page names it.
         [Fact]
         public void DownloadFailureEndsOnTheMessagePageNamingTheFile()
         {
@@ -222,12 +210,10 @@ namespace ZenroTro.InsManager.Tests
             Assert.Contains(@"・Components\License\setup.exe", dialog.MessagePageText);
             Assert.Equal(new[] { H.InstallDirectory, H.Download, H.Message }, dialog.PageRequests.ToArray()); // no installation page
             Assert.Equal(InstallState.None, AppInformation.InstallState); // the installation never started
-            // The heartbeat is stopped, so no later timeout replaces the message.
             Assert.False(dialog.Read(() => ((System.Windows.Forms.Timer)H.GetField(dialog.Page(H.Download), "HeartBeat")).Enabled));
         }
 
-        // 4a. A server that answers only after the heartbeat's limit (39 s): the message page, and the
-        // download is cancelled, not finished when the answer comes (50 s).
+        // The server answers after the heartbeat's limit (39 s): the download is cancelled before that.
         [Fact]
         public void SlowDownloadIsCancelledWhenTheHeartbeatGivesUp()
         {
@@ -245,7 +231,6 @@ namespace ZenroTro.InsManager.Tests
             Assert.DoesNotContain(H.Installation, dialog.PageRequests);
         }
 
-        // 4b. No hash list on the server: the content can't be chosen, so the download ends there.
         [Fact]
         public void MissingHashListEndsOnTheMessagePage()
         {
@@ -256,12 +241,9 @@ namespace ZenroTro.InsManager.Tests
             Assert.Equal(new[] { H.InstallDirectory, H.Download, H.Message }, dialog.PageRequests.ToArray());
         }
 
-        // 5. An installer exits non-zero: Failed, rollback through the config's uninstallers, the
-        // message page shows its command line and exit code.
         [Fact]
         public void InstallationFailureRollsBackAndShowsTheCommandLine()
         {
-            // The last installer fails.
             Assert.Equal(InstallState.Failed, InstallToTheMessagePage(() => AppInformation.InstallDict[Beta].Arguments += " /exitcode=3"));
 
             string message = dialog.FailureMessage;
@@ -274,16 +256,15 @@ namespace ZenroTro.InsManager.Tests
             Assert.True(failed > 0 && rollback > failed, "rollback after the failure");
             Assert.Contains(@"commandline : ALBERIO\Uninstall\FramesSetup.exe /uninstall /quiet REGKEY=""" + EditionKey + @"AlphaCAD"" REGNAME=Version", log);
             Assert.Contains(@"commandline : ALBERIO\Uninstall\FramesSetup.exe /uninstall /quiet REGKEY=""" + EditionKey + @"BetaCAD"" REGNAME=Version", log);
-            Assert.Equal(2, CountOf(log.Substring(rollback), "Exit code = 0"));
+            Assert.Equal(2, H.CountOf(log.Substring(rollback), "Exit code = 0"));
             Assert.Contains("Rollback finish.", log);
-            // The AlphaCAD edition had installed before the failure; its uninstaller took it away.
+            // AlphaCAD had installed before the failure; its uninstaller took it away.
             Assert.Contains("registry written: " + EditionKey + "AlphaCAD Version = 1.2.0.0",
                 File.ReadAllText(Path.Combine(installDir, "InstallLog", "Frames_AlphaCAD_setup.log")));
             H.ClearRegistryCache();
             Assert.Null(Registry.GetValue(EditionKey + "AlphaCAD", "Version", null));
         }
 
-        // 5b. A content zip that does not unzip: Failed, the rollback runs, the message page says so.
         [Fact]
         public void ContentThatDoesNotUnzipRollsBack()
         {
@@ -294,8 +275,6 @@ namespace ZenroTro.InsManager.Tests
             Assert.Contains("Start rollback.", InstallLog);
         }
 
-        // 6. Cancel during a long step: Yes to Cnf_CancelInstall, the step ends, the rollback runs,
-        // Txt_Cancel on the message page, CancelFinish.
         [Fact]
         public void CancelDuringTheInstallationRollsBack()
         {
@@ -321,14 +300,13 @@ namespace ZenroTro.InsManager.Tests
                 ended = log.IndexOf("Return Code = 0", start), rollback = log.IndexOf("Start rollback.");
             Assert.True(start >= 0 && start < cancelled && cancelled < ended && ended < rollback, "start < cancel < step's end < rollback");
             Assert.DoesNotContain("Install Start " + License, log);
-            Assert.Equal(2, CountOf(log.Substring(rollback), "Exit code = 0"));
+            Assert.Equal(2, H.CountOf(log.Substring(rollback), "Exit code = 0"));
             Assert.Contains("Rollback finish.", log);
             H.ClearRegistryCache();
             Assert.Equal(@"C:\Program Files\ZenroTro\Runtime", Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\ZenroTro\Runtime", "InstallPath", null));
         }
 
-        // 7. An edition at 1.1.0.0 (below 1.2.0.0, not below 1.1): its uninstaller is queued and runs
-        // before the installers, and the install goes on to the finish page.
+        // An edition at 1.1.0.0 (below 1.2.0.0, not below 1.1): its uninstaller runs first.
         [Fact]
         public void OldVersionIsUninstalledFirst()
         {
@@ -363,8 +341,7 @@ namespace ZenroTro.InsManager.Tests
             Assert.Equal("1.2.0.0", Registry.GetValue(EditionKey + "AlphaCAD", "Version", null));
         }
 
-        // 8. /qn /installdir /lang with the package in the temp folder: never shown, from the system
-        // check straight to the installation, closes itself, product in the folder.
+        // With the package in the temp folder.
         [Fact]
         public void SilentInstallRunsHiddenAndClosesItself()
         {
@@ -394,10 +371,7 @@ namespace ZenroTro.InsManager.Tests
             Assert.DoesNotContain("Download start", InstallLog);
         }
 
-        // --- helpers
-
-        /// <summary>Replaces the temp folder's checklist: UTF-16LE with BOM, tabs, an image column.</summary>
-        /// <summary>Moves the server's file away for the test (put back after it); gives its path.</summary>
+        // Moves the server's file away for the test (put back after it); gives its path.
         string MoveAway(string relPath)
         {
             string served = Path.Combine(H.ServerDir, relPath);
@@ -406,7 +380,7 @@ namespace ZenroTro.InsManager.Tests
             return served;
         }
 
-        /// <summary>The install from the system check to the message page; the state as the installation page left.</summary>
+        // Gives the state as the installation page left.
         InstallState InstallToTheMessagePage(Action afterSystemCheck = null)
         {
             H.SeedCads();
@@ -422,6 +396,7 @@ namespace ZenroTro.InsManager.Tests
             return stateAtEnd;
         }
 
+        // UTF-16LE with BOM, tabs, an image column.
         static void WriteChecklist(params string[][] rows)
         {
             var lines = new[] { new[] { "flag", "category", "product", "keyword", "image", "lang:en" } }.Concat(rows);
@@ -429,7 +404,7 @@ namespace ZenroTro.InsManager.Tests
                 string.Concat(lines.Select(r => string.Join("\t", r) + "\r\n")), new UnicodeEncoding(false, true));
         }
 
-        /// <summary>Starts tinyproxy with BasicAuth on 127.0.0.1:port, stopped at Dispose; returns its log file.</summary>
+        // Stopped at Dispose; gives its log file.
         string StartTinyproxy(int port, string user, string password)
         {
             string dir = Path.Combine(H.ScratchDir, "tinyproxy");
@@ -460,13 +435,6 @@ namespace ZenroTro.InsManager.Tests
         {
             try { return H.ManagerLog(folder); }
             catch (IOException) { return ""; }
-        }
-
-        static int CountOf(string text, string part)
-        {
-            int count = 0;
-            for (int i = text.IndexOf(part); i >= 0; i = text.IndexOf(part, i + 1)) count++;
-            return count;
         }
     }
 }

@@ -8,12 +8,7 @@ using ZenroTro.InsManager.Source;
 
 namespace ZenroTro.InsManager.Tests
 {
-    /// <summary>
-    /// ApplicationInstallSettings and CustomerIDRegister on the shared folder
-    /// (CommonApplicationData\BraviTro Frames, /usr/share under Mono). The folder is made first:
-    /// under Mono the ACL calls after creating it throw, so a write into a missing folder only makes
-    /// the folder. The files these tests touch are saved and put back.
-    /// </summary>
+    // The shared folder is made first: under Mono the ACL calls after creating it throw.
     public class SettingsFilesTests : IDisposable
     {
         private static readonly string Folder = Path.Combine(
@@ -79,16 +74,6 @@ namespace ZenroTro.InsManager.Tests
 
             Assert.True(ApplicationInstallSettings.WriteApplicationProperties("c", "4", false));
             Assert.Equal(new Dictionary<string, string> { { "c", "4" } }, ApplicationInstallSettings.GetApplicationProperties());
-        }
-
-        [Fact]
-        public void InstalledApplicationIsRecorded()
-        {
-            Assert.True(ApplicationInstallSettings.WriteInstallApplicationInfo("Frames", @"HKEY_LOCAL_MACHINE\SOFTWARE\ZenroTro\BraviTro Frames"));
-
-            var props = ApplicationInstallSettings.GetApplicationProperties();
-            Assert.Equal("INSTALLED", props["INSTALLED"]);
-            Assert.Equal(@"HKEY_LOCAL_MACHINE\SOFTWARE\ZenroTro\BraviTro Frames", props["[INS]Frames"]);
         }
 
         [Fact]

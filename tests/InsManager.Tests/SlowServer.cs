@@ -5,10 +5,7 @@ using System.Threading;
 
 namespace ZenroTro.InsManager.Tests
 {
-    /// <summary>
-    /// Test code only: serves the stand-in server's folder on port 8081 as tests/run.sh's server does,
-    /// but answers the first GET for one file only after a delay (or when disposed).
-    /// </summary>
+    // Serves the stand-in server's folder, but answers the first GET for one file only after a delay.
     internal sealed class SlowServer : IDisposable
     {
         public const string Url = "http://localhost:8081/";
@@ -18,7 +15,6 @@ namespace ZenroTro.InsManager.Tests
         private readonly TimeSpan delay;
         private int requests;
 
-        /// <summary>GET requests for the slow file so far.</summary>
         public int Requests => requests;
 
         public SlowServer(string slowFile, TimeSpan delay)

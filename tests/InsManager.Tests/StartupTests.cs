@@ -13,11 +13,7 @@ using ZenroTro.InsManager.Source;
 
 namespace ZenroTro.InsManager.Tests
 {
-    /// <summary>
-    /// Per-test scope for the startup, form, checker and settings tests: a temp folder of its own,
-    /// and AppInformation, LogWriter, the environment variables the code sets, the current folder
-    /// and the cultures put back afterwards.
-    /// </summary>
+    // Per-test temp folder; the program's statics, environment, current folder and cultures put back after.
     internal sealed class StartupScope : IDisposable
     {
         private static readonly string[] Vars = { "INSTALLDIR", "ICADDIR", "LANG", "SUBSIDIARY", "TEMP" };
@@ -29,7 +25,6 @@ namespace ZenroTro.InsManager.Tests
         public readonly string Dir = Directory.CreateDirectory(
             Path.Combine(Path.GetTempPath(), "imtest-" + Guid.NewGuid().ToString("N"))).FullName;
 
-        /// <summary>The embedded config, loaded once (the tests only read it).</summary>
         public static Config Config => config.Value;
 
         public StartupScope()
@@ -71,7 +66,7 @@ namespace ZenroTro.InsManager.Tests
         public static T Field<T>(object obj, string name) =>
             (T)obj.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(obj);
 
-        /// <summary>Runs the action on an STA thread; an exception there (or in its message loop) fails the test.</summary>
+        // An exception on the STA thread (or in its message loop) fails the test.
         public static void RunSta(Action action)
         {
             Exception error = null;
