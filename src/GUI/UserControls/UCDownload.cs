@@ -268,9 +268,7 @@ namespace ZenroTro.InsManager.GUI.UserControls
                     }
 
                     LogWriter.WriteLine("Download start : {0}", downloadURL);
-                    CancellationTokenSource cts = downloadCancel;
-
-                    Task<bool> task = Download(p.Key, downloadURL, path, cts.Token);
+                    Task<bool> task = Download(p.Key, downloadURL, path, downloadCancel.Token);
                     bool ret = await task;
                     await task.ContinueWith(t => taskTable.Remove(t));
 
@@ -336,9 +334,7 @@ namespace ZenroTro.InsManager.GUI.UserControls
                             }
 
                             LogWriter.WriteLine("Download start : {0}", downloadURL);
-                            CancellationTokenSource cts = downloadCancel;
-
-                            Task<bool> task = Download(fileData, downloadURL, path, cts.Token, true);
+                            Task<bool> task = Download(fileData, downloadURL, path, downloadCancel.Token, true);
                             bool ret = await task;
                             await task.ContinueWith(t => taskTable.Remove(t));
                             if (!ret)
