@@ -310,8 +310,7 @@ namespace ZenroTro.InsManager
 				// OSインストール時に3GB必要だから
 				long rac = ((long)1024*1024*1024)*3;
 				// Only the roomiest drive is measured; if it is too small, none qualifies. With no
-				// fixed NTFS drive, First throws and the outer catch returns false with no
-				// message.
+				// fixed NTFS drive, First throws and the outer catch logs it and returns false.
 				if (vDriveInfoList.First().AvailableFreeSpace < rac)
 				{
 					// Shows the limit in GB plus one: 3 + 1 = 4.
@@ -336,7 +335,8 @@ namespace ZenroTro.InsManager
 						continue;
 					}
 				}
-			} catch {
+			} catch (Exception ex) {
+				LogWriter.WriteLine(LogType.Error, ex.ToString());
 			}
 			return false;
 		}

@@ -218,7 +218,7 @@ namespace ZenroTro.InsManager.Source
 
                     ms.Close();
                     fs.Close();
-                    var splitData = binary.Replace(INFOKEY, string.Empty).Split(',');
+                    var splitData = binary.Replace(INFOKEY, string.Empty).Split(new[] { ',' }, 3);
                     info = new ApplicationInfomation(splitData[0], splitData[1], splitData[2]);
                 }
             }
@@ -264,7 +264,7 @@ namespace ZenroTro.InsManager.Source
                     {
                         if (string.IsNullOrEmpty(line)) continue;
                         
-                        var l = line.Split(',');
+                        var l = line.Split(new[] { ',' }, 2);
                         if (l.Length == 2)
                         {
                             dict[l[0]] = l[1];
@@ -371,7 +371,8 @@ namespace ZenroTro.InsManager.Source
         public static bool UninstallApplicationInfo(string name)
         {
             var dict = GetApplicationProperties();
-            dict.Remove(name);
+            if (dict == null) return false;
+            dict.Remove(INS_OK + name);
             return WriteApplicationProperties(dict, false);
         }
 
@@ -382,7 +383,7 @@ namespace ZenroTro.InsManager.Source
         /// <returns></returns>
         private static byte[] Encrypt(string text)
         {
-            var aes = new AesCryptoServiceProvider();
+            using var aes = new AesCryptoServiceProvider();
             aes.BlockSize = 128;
             aes.KeySize = 128;
             aes.IV = Encoding.UTF8.GetBytes(AesIV);
@@ -406,7 +407,7 @@ namespace ZenroTro.InsManager.Source
         /// <returns></returns>
         private static string Decrypt(byte[] binary)
         {
-            var aes = new AesCryptoServiceProvider();
+            using var aes = new AesCryptoServiceProvider();
             aes.BlockSize = 128;
             aes.KeySize = 128;
             aes.IV = Encoding.UTF8.GetBytes(AesIV);

@@ -55,12 +55,12 @@ namespace ZenroTro.InsManager.Source
                 if(item is ToolStripDropDownItem)
                     foreach (ToolStripItem c in (item as ToolStripDropDownItem).DropDownItems) ChangeCulture(c, resources, culture);
             }
-            else if (obj is TabPage)
+            else if (obj is TabPage && (obj as TabPage).Controls.Count > 0)
             {
                 TabPage tab = obj as TabPage;
 
-                // The tab's resources are taken from the type of its first control, so a TabPage
-                // with no controls throws here.
+                // The tab's resources are taken from the type of its first control. A TabPage
+                // with no controls is handled as a Control below.
                 SingleAssemblyComponentResourceManager rsrc = new SingleAssemblyComponentResourceManager(tab.Controls[0].GetType());
                 rsrc.ApplyResources(tab, "$this", culture);
 

@@ -89,6 +89,7 @@ namespace ZenroTro.InsManager.Source
                                 fs.SetLength(0);
                             }
                             fs.Seek(0, SeekOrigin.End);
+                            maxsize = fs.Length + response.ContentLength;
 
                             // The caller's token cancels the copy as a stall does.
                             CancellationTokenSource cancel = CancellationTokenSource.CreateLinkedTokenSource(token);
@@ -229,6 +230,7 @@ namespace ZenroTro.InsManager.Source
                                 fs.SetLength(0);
                             }
                             fs.Seek(0, SeekOrigin.End);
+                            maxsize = fs.Length + response.ContentLength;
 
                             // On a stall the file is closed. This makes CopyTo throw, and the
                             // general catch below turns that into a timeout exception.

@@ -121,7 +121,7 @@ namespace ZenroTro.InsManager.Source
                 string directory = Path.GetDirectoryName(filepath);
 
                 // 展開先ディレクトリがない場合は生成
-                if (!Directory.Exists(directory))
+                if (!string.IsNullOrEmpty(directory) && !Directory.Exists(directory))
                 {
                     Directory.CreateDirectory(directory);
                 }

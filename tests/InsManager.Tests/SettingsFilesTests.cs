@@ -74,6 +74,10 @@ namespace ZenroTro.InsManager.Tests
 
             Assert.True(ApplicationInstallSettings.WriteApplicationProperties("c", "4", false));
             Assert.Equal(new Dictionary<string, string> { { "c", "4" } }, ApplicationInstallSettings.GetApplicationProperties());
+
+            ApplicationInstallSettings.WriteInstallApplicationInfo("Frames", "k");
+            Assert.True(ApplicationInstallSettings.UninstallApplicationInfo("Frames"));
+            Assert.DoesNotContain("[INS]Frames", ApplicationInstallSettings.GetApplicationProperties().Keys);
         }
 
         [Fact]

@@ -392,11 +392,11 @@ namespace ZenroTro.InsManager.Source.Checker
                 mosMemory.Options.Timeout = new TimeSpan(0, 0, 10);
                 long vRAM = 0;
 
-                // Each video controller overwrites the value, so only the last one enumerated is
-                // compared. AdapterRAM is a 32-bit unsigned value.
+                // With several video controllers the one with the most memory is compared.
+                // AdapterRAM is a 32-bit unsigned value.
                 foreach (ManagementObject mo in mosMemory.Get())
                 {
-                    vRAM = (uint)mo["AdapterRAM"];
+                    vRAM = Math.Max(vRAM, (uint)mo["AdapterRAM"]);
                 }
                 LogWriter.WriteLine("VRAM : {0} MB", vRAM / 1048576);
 
@@ -535,7 +535,7 @@ namespace ZenroTro.InsManager.Source.Checker
         /// <param name="list"></param>
         private static void GetApplicationList(RegistryKey root, string keyname, ref List<string> list)
         {
-            RegistryKey regKey = root.OpenSubKey(keyname);
+            using RegistryKey regKey = root.OpenSubKey(keyname);
             if (regKey != null)
             {
                 foreach (string name in regKey.GetSubKeyNames())
