@@ -28,11 +28,4 @@ namespace ZenroTro.InsManager.GUI
         /// </summary>
         public const int NowPageChanged = 1;
     }
-
-    /// <summary>
-    /// Named by UCGatheringWarningWeb's using alias; that page calls MessageBox by its full name.
-    /// </summary>
-    internal static class MsgMessageBox
-    {
-    }
 }

@@ -7,7 +7,6 @@ using System.ComponentModel;
 using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
-using MessageBox = ZenroTro.InsManager.GUI.MsgMessageBox;
 
 namespace ZenroTro.InsManager.GUI.UserControls
 {
