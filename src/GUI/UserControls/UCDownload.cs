@@ -367,7 +367,7 @@ namespace ZenroTro.InsManager.GUI.UserControls
 
             Invoke(new Action(() => {
                 //最後画面遷移前に実行必要かどうかチェック
-                TabChangeRequest(1);
+                TabChangeRequest(PageDirection.NowPageChanged);
                 timer1.Stop();
                 HeartBeat.Stop();
             }));

@@ -46,7 +46,7 @@ namespace ZenroTro.InsManager.GUI.UserControls
             if (groupInfo.Count == 0)
             {
                 // With no messages to show, this page is skipped.
-                TabChangeRequest(1);
+                TabChangeRequest(PageDirection.NowPageChanged);
                 return;
             }
 

@@ -698,7 +698,7 @@ namespace ZenroTro.InsManager.GUI.UserControls
             }
             else if( AppInformation.InstallState == InstallState.Successfull)
             {
-                this.TabChangeRequest(1);
+                this.TabChangeRequest(PageDirection.NowPageChanged);
             }
             else
             {
