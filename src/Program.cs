@@ -308,13 +308,13 @@ namespace ZenroTro.InsManager
 				var vDriveInfoList = driveInfoQuery.Reverse();
 
 				// OSインストール時に3GB必要だから
-				long rac = ((long)1024*1024*1024)*3;
+				long requiredFreeSpace = ((long)1024*1024*1024)*3;
 				// Only the roomiest drive is measured; if it is too small, none qualifies. With no
 				// fixed NTFS drive, First throws and the outer catch logs it and returns false.
-				if (vDriveInfoList.First().AvailableFreeSpace < rac)
+				if (vDriveInfoList.First().AvailableFreeSpace < requiredFreeSpace)
 				{
 					// Shows the limit in GB plus one: 3 + 1 = 4.
-					MessageBox.Show(string.Format(Properties.Resources.Err_InsufficentFreeSpace_Short, rac / 1024 / 1024 / 1024 + 1), AppInformation.DialogTitle);
+					MessageBox.Show(string.Format(Properties.Resources.Err_InsufficentFreeSpace_Short, requiredFreeSpace / 1024 / 1024 / 1024 + 1), AppInformation.DialogTitle);
 					return false;
 				}
 				

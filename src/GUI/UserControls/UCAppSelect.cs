@@ -49,9 +49,9 @@ namespace ZenroTro.InsManager.GUI.UserControls
                     this.ApplicationList.Add(a.Name, a);
                     rootNode.Checked = true;
 
-                    foreach (ZenroTro.InsManager.Source.Config.Application.AppExec ast in a.Exec)
+                    foreach (ZenroTro.InsManager.Source.Config.Application.AppExec appExec in a.Exec)
                     {
-                        foreach (ZenroTro.InsManager.Source.Config.Application.AppExec.Edition edition in ast.Editions)
+                        foreach (ZenroTro.InsManager.Source.Config.Application.AppExec.Edition edition in appExec.Editions)
                         {
 
                             // An edition counts as installed if any of its InstallCheck keys

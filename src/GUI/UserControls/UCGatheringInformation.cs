@@ -222,8 +222,8 @@ namespace ZenroTro.InsManager.GUI.UserControls
                         {
                             // Reg.Value must parse as a Version. If it does not, the exception is
                             // logged by the catch below and the component stays not installed.
-                            Version installedVersion = Version.Parse(component.Reg.Value);
-                            if (component.Reg.Check == @"MT" && resultVersion >= installedVersion)
+                            Version requiredVersion = Version.Parse(component.Reg.Value);
+                            if (component.Reg.Check == @"MT" && resultVersion >= requiredVersion)
                             {
                                 var target = component.Reg;
                                 target.Installed = true;
@@ -247,8 +247,8 @@ namespace ZenroTro.InsManager.GUI.UserControls
                         int resultVersion = (int)result;
                         // For DWORD values Reg.Value must be a plain integer. Example: registry 5
                         // against configured 4 passes MT.
-                        int installedVersion = int.Parse(component.Reg.Value);
-                        if (component.Reg.Check == @"MT" && resultVersion >= installedVersion)
+                        int requiredVersion = int.Parse(component.Reg.Value);
+                        if (component.Reg.Check == @"MT" && resultVersion >= requiredVersion)
                         {
                             var target = component.Reg;
                             target.Installed = true;
@@ -432,8 +432,8 @@ namespace ZenroTro.InsManager.GUI.UserControls
                                     Version resultVersion;
                                     if (Version.TryParse((string)result, out resultVersion))
                                     {
-                                        Version installedVersion = Version.Parse(check.Value);
-                                        if (check.Check == @"MT" && resultVersion >= installedVersion)
+                                        Version requiredVersion = Version.Parse(check.Value);
+                                        if (check.Check == @"MT" && resultVersion >= requiredVersion)
                                         {
                                             var target = check;
                                             target.Installed = true;
@@ -474,8 +474,8 @@ namespace ZenroTro.InsManager.GUI.UserControls
                                 else if (result.GetType() == typeof(int))
                                 {
                                     int resultVersion = (int)result;
-                                    int installedVersion = int.Parse(check.Value);
-                                    if (check.Check == @"MT" && resultVersion >= installedVersion)
+                                    int requiredVersion = int.Parse(check.Value);
+                                    if (check.Check == @"MT" && resultVersion >= requiredVersion)
                                     {
                                         var target = check;
                                         target.Installed = true;

@@ -356,7 +356,7 @@ namespace ZenroTro.InsManager.Source.Checker
             try
             {
                 ManagementObjectSearcher mos = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_VideoController");
-                List<string> gPUList = new List<string>();
+                List<string> gpuList = new List<string>();
 
                 mos.Options.Timeout = new TimeSpan(0, 0, 10);
                 foreach (ManagementObject mo in mos.Get())
@@ -365,11 +365,11 @@ namespace ZenroTro.InsManager.Source.Checker
                     if (prop != null)
                     {
                         LogWriter.WriteLine("GPU : {0}", prop);
-                        gPUList.Add(prop.ToString());
+                        gpuList.Add(prop.ToString());
                     }
                 }
-                LogWriter.WriteLine(LogType.Debug, "found {0} processor(s).", gPUList.Count);
-                return gPUList;
+                LogWriter.WriteLine(LogType.Debug, "found {0} processor(s).", gpuList.Count);
+                return gpuList;
             }
             catch (Exception e)
             {

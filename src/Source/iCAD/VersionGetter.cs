@@ -56,12 +56,12 @@ namespace ZenroTro.InsManager.Source.iCAD
             LogWriter.WriteLine(LogType.Debug, "Call Method : GetVersion()");
 
             //バージョンファイルパスを取得する
-            string VERSIONFILEPATH = System.Environment.GetEnvironmentVariable(ENVIRONMENTNAME_ICADDIR) + VersionGetter.VERSIONFILEPATH;
+            string versionFilePath = System.Environment.GetEnvironmentVariable(ENVIRONMENTNAME_ICADDIR) + VersionGetter.VERSIONFILEPATH;
             
-            LogWriter.WriteLine(LogType.Debug, "version file path : {0}", VERSIONFILEPATH);
+            LogWriter.WriteLine(LogType.Debug, "version file path : {0}", versionFilePath);
             
             //ファイルがなければnull
-            if (!File.Exists(VERSIONFILEPATH))
+            if (!File.Exists(versionFilePath))
             {
                 LogWriter.WriteLine(LogType.Debug, "file not found");
 
@@ -69,7 +69,7 @@ namespace ZenroTro.InsManager.Source.iCAD
             }
 
             //現在のiCADのバージョン情報を取得
-            using (StreamReader sr = new StreamReader(VERSIONFILEPATH, Encoding.GetEncoding("Shift-JIS")))
+            using (StreamReader sr = new StreamReader(versionFilePath, Encoding.GetEncoding("Shift-JIS")))
             {
                 string content = sr.ReadToEnd();
 
