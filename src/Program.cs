@@ -134,7 +134,6 @@ namespace ZenroTro.InsManager
 				}
 
 				// show install dialog.
-				FileInfo assemblyInfo = new System.IO.FileInfo(assembly.Location);
 				FileVersionInfo ver = FileVersionInfo.GetVersionInfo(assembly.Location);
 				LogWriter.WriteLine("Manager Version : {0}", ver.FileVersion);
 				LogWriter.WriteLine("Loaded configuration file.");

@@ -69,8 +69,7 @@ namespace ZenroTro.InsManager.GUI.UserControls
 
         public static WebConnectType GetWebConnectType()
         {
-            WebConnectType webConnectType = WebConnectType.Production;
-            return webConnectType;
+            return WebConnectType.Production;
         }
 
         /// <summary>
@@ -158,8 +157,7 @@ namespace ZenroTro.InsManager.GUI.UserControls
                 foreach (KeyValuePair<string,ProcessStartInfo> p in processDict)
                 {
                     // watl4のためのUrlを作る。
-                    string downloadURL = "";
-                    downloadURL = Path.Combine(downloadDirPath, p.Value.FileName.Replace("\\", "/"));
+                    string downloadURL = Path.Combine(downloadDirPath, p.Value.FileName.Replace("\\", "/"));
                     if (!CalcDownloadFileSize(p.Value.FileName, downloadURL))
                     {
                         Invoke(new Action(() => HeartBeat.Stop()));
@@ -200,8 +198,7 @@ namespace ZenroTro.InsManager.GUI.UserControls
                         foreach (string fileData in stringList)
                         {
                             // watl4のためのUrlを作る。
-                            string downloadURL = "";
-                            downloadURL = Path.Combine(downloadDirPath, fileData).Replace("\\", "/");
+                            string downloadURL = Path.Combine(downloadDirPath, fileData).Replace("\\", "/");
                             if (!CalcDownloadFileSize(fileData, downloadURL, true))
                             {
                                 Invoke(new Action(() => HeartBeat.Stop()));
@@ -243,8 +240,7 @@ namespace ZenroTro.InsManager.GUI.UserControls
                     Invoke(new Action(() => { label_downloadMessage.Text = string.Format(LangResourcesManager.GetString(() => Resources.Lab_Download), p.Key.Replace("&", "&&")); }));
 
                     // watl4のためのUrlを作る。
-                    string downloadURL = "";
-                    downloadURL = Path.Combine(downloadDirPath, p.Value.FileName.Replace("\\", "/").Replace("./", string.Empty));
+                    string downloadURL = Path.Combine(downloadDirPath, p.Value.FileName.Replace("\\", "/").Replace("./", string.Empty));
                     string path = Path.Combine(AppInformation.InstallTempDirectory, p.Value.FileName).Replace("\\", "/");
 
                     Invoke(new Action(() => { HeartBeat.Stop(); }));
@@ -315,8 +311,7 @@ namespace ZenroTro.InsManager.GUI.UserControls
                         foreach (string fileData in srcList)
                         {
                             // watl4のためのUrlを作る。
-                            string downloadURL = "";
-                            downloadURL = Path.Combine(downloadDirPath, fileData).Replace("\\", "/").Replace("./", string.Empty);
+                            string downloadURL = Path.Combine(downloadDirPath, fileData).Replace("\\", "/").Replace("./", string.Empty);
                             string path = Path.Combine(AppInformation.InstallTempDirectory, fileData).Replace("\\", "/");
                             if (File.Exists(path) && !IsNecessaryDownload(path))
                             {
@@ -440,8 +435,6 @@ namespace ZenroTro.InsManager.GUI.UserControls
 
         private async Task<bool> Download(string fileName, string downloadURL, string dstFilePath, CancellationToken token, bool ignoreFileNotFound = false)
         {
-            bool ret = true;
-
             //WebConnectでDownloadとチェック同時にやってしまう。
             //ファイルが別方法でダウンロードしたファイルでなければ、そのままダウンロードを継続できる。
             try
@@ -463,7 +456,7 @@ namespace ZenroTro.InsManager.GUI.UserControls
                     bytesReceive += max;
                 };
                 await downloader.DownloadFileAsync(downloadURL, dstFilePath, token);
-                return ret;
+                return true;
             }
             catch (WebException ex)
             {

@@ -113,9 +113,7 @@ namespace ZenroTro.InsManager.inCAD.Components
 		static string Encrypt(string encStr)
 		{
 			byte[] encryptedBin = null;
-			AesCryptoServiceProvider aes = null;
-
-			aes = new AesCryptoServiceProvider();
+			AesCryptoServiceProvider aes = new AesCryptoServiceProvider();
 			aes.BlockSize = 128;
 			aes.KeySize = 128;
 			aes.Mode = CipherMode.CBC;
