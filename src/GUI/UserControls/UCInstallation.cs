@@ -162,7 +162,7 @@ namespace ZenroTro.InsManager.GUI.UserControls
                     Process p = Process.Start(unins.Value);
                     p.WaitForExit();
                     LogWriter.WriteLine("Return Code = {0}", p.ExitCode);
-                    if (p.ExitCode == 0x669 || p.ExitCode == 0xBC2)
+                    if (p.ExitCode == 1641 || p.ExitCode == 3010)
                     {
                         LogWriter.WriteLine(LogType.Warning, "Need OS reboot.");
                         AppInformation.NeedOSReboot = true;
@@ -243,7 +243,7 @@ namespace ZenroTro.InsManager.GUI.UserControls
                     if (p != null) p.WaitForExit();
 
                     LogWriter.WriteLine("Return Code = {0}", p.ExitCode);
-                    if(p.ExitCode == 0x669 || p.ExitCode == 0xBC2) {
+                    if(p.ExitCode == 1641 || p.ExitCode == 3010) {
                         LogWriter.WriteLine(LogType.Warning, "Need OS reboot.");
                         AppInformation.NeedOSReboot = true;
                     }
